@@ -1,0 +1,168 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Zalnolin.Terminal.App.Services;
+using Zalnolin.Terminal.App.ViewModels;
+using Zalnolin.Terminal.Core.Models;
+
+namespace Zalnolin.Terminal.App.Views;
+
+// Positions panel: one row per open position, 13 columns, the last one holding the close button (X icon).
+public partial class ToolboxView : UserControl
+{
+    public ToolboxView() => InitializeComponent();
+    ToolboxViewModel? GetVm() => DataContext as ToolboxViewModel;
+
+    private void OnPositionDoubleTapped(object? sender, TappedEventArgs e)
+    {
+        // This only reacts when the sender is the row Border bound to an OpenPositionRow and a
+        // ToolboxViewModel is present. Otherwise the tap is left unhandled.
+        if (sender is not Border { DataContext: OpenPositionRow p } || GetVm() is not { } vm) return;
+        vm.RequestModifyPosition(p);
+        // Marking the tap handled stops an enclosing control from reacting to the same double-tap.
+        e.Handled = true;
+    }
+    private void OnClosePosition(object? sender, RoutedEventArgs e)
+    {
+        // Both the row's menu item and the X button land here. Each inherits the row's
+        // DataContext, so no selection is needed.
+        if ((sender as Control)?.DataContext is OpenPositionRow p) GetVm()?.RequestClosePosition(p);
+        e.Handled = true;   // Required — Button lives in a row that also has DoubleTapped.
+    }
+
+    // Right-click menu on a position row (Modify / Close) — works even on a currently non-selected row.
+    private void OnModifyPosition(object? sender, RoutedEventArgs e)
+    {
+        // Menu items inherit the row's DataContext, so this acts on the right-clicked row even
+        // when it isn't selected. The selected position is used only when the sender carries no
+        // row.
+        if (GetVm() is { } vm && ((sender as Control)?.DataContext as OpenPositionRow ?? vm.SelectedOpenPosition) is { } p)
+            vm.RequestModifyPosition(p);
+        e.Handled = true;
+    }
+
+    private void OnNewOrder(object? sender, RoutedEventArgs e)
+    {
+        GetVm()?.OpenNewOrderQuick();
+        e.Handled = true;
+    }
+
+    private void OnCloseAll(object? sender, RoutedEventArgs e)
+    {
+        GetVm()?.PositionsSubTab.RequestCloseAll();
+        e.Handled = true;
+    }
+
+    // Row template of the positions list: context menu, 13-column grid, close button.
+    private Border BuildPositionRow()
+    {
+        var row = new Border();
+        row.Classes.Add("row");
+        row.DoubleTapped += OnPositionDoubleTapped;
+
+        var menu = new ContextMenu();
+        var modify = new MenuItem();
+        SetLocalized(modify, HeaderedSelectingItemsControl.HeaderProperty, "Modify or close…");
+        modify.Click += OnModifyPosition;
+        menu.Items.Add(modify);
+
+        var close = new MenuItem();
+        SetLocalized(close, HeaderedSelectingItemsControl.HeaderProperty, "Close position");
+        close.Click += OnClosePosition;
+        menu.Items.Add(close);
+
+        menu.Items.Add(new Separator());
+
+        var newOrder = new MenuItem { InputGesture = KeyGesture.Parse("F9") };
+        SetLocalized(newOrder, HeaderedSelectingItemsControl.HeaderProperty, "New order");
+        newOrder.Click += OnNewOrder;
+        menu.Items.Add(newOrder);
+
+        var closeAll = new MenuItem();
+        SetLocalized(closeAll, HeaderedSelectingItemsControl.HeaderProperty, "Close all positions…");
+        closeAll.Click += OnCloseAll;
+        menu.Items.Add(closeAll);
+        row.ContextMenu = menu;
+
+        // There are 13 widths, and the column indices passed to Cell below must match them. Profit
+        // (11) is the only star column and takes the leftover width. Column 12 is 34 px, sized for
+        // the close button.
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("96,84,150,60,70,92,92,92,92,90,74,*,34") };
+        grid.Classes.Add("pos");
+
+        var symbol = Cell(0, "Symbol");
+        symbol.FontWeight = FontWeight.Medium;
+        grid.Children.Add(symbol);
+        grid.Children.Add(Cell(1, "Id", "muted"));
+        grid.Children.Add(Cell(2, "OpenTime", "muted"));
+
+        var side = Cell(3, "SideText");
+        // IsBuy and !IsBuy are complementary, so exactly one of up/down is always set.
+        side.BindClass("up", new Binding("IsBuy"), null!);
+        side.BindClass("down", new Binding("!IsBuy"), null!);
+        grid.Children.Add(side);
+
+        grid.Children.Add(Cell(4, "Volume", "num"));
+        grid.Children.Add(Cell(5, "OpenPrice", "num"));
+        grid.Children.Add(Cell(6, "StopLoss", "num", "muted"));
+        grid.Children.Add(Cell(7, "TakeProfit", "num", "muted"));
+        grid.Children.Add(Cell(8, "CurrentPrice", "num"));
+        grid.Children.Add(Cell(9, "Swap", "num", "muted"));
+        grid.Children.Add(Cell(10, "Commission", "num", "muted"));
+
+        var profit = Cell(11, "Profit", "num", "strong");
+        // These are two separate flags. When neither IsProfit nor IsLoss is true, the cell gets
+        // neither colour class.
+        profit.BindClass("up", new Binding("IsProfit"), null!);
+        profit.BindClass("down", new Binding("IsLoss"), null!);
+        grid.Children.Add(profit);
+
+        var closeButton = new Button { HorizontalAlignment = HorizontalAlignment.Right };
+        Grid.SetColumn(closeButton, 12);
+        closeButton.Classes.Add("rowClose");
+        closeButton.Click += OnClosePosition;
+        SetLocalized(closeButton, ToolTip.TipProperty, "Close position");
+
+        // The geometry is looked up once, when the row is built. The stroke brush is a dynamic
+        // resource, so it follows theme changes.
+        var icon = new Path
+        {
+            Data = this.FindResource("IconClose") as Geometry,
+            [!Shape.StrokeProperty] = new DynamicResourceExtension("PxText3Brush"),
+            StrokeThickness = 1.3,
+            Width = 8,
+            Height = 8,
+            Stretch = Stretch.Uniform,
+        };
+        closeButton.Content = icon;
+        grid.Children.Add(closeButton);
+
+        row.Child = grid;
+        return row;
+    }
+
+    private static TextBlock Cell(int column, string path, params string[] classes)
+    {
+        // The path is resolved against the row's OpenPositionRow DataContext.
+        var text = new TextBlock { [!TextBlock.TextProperty] = new Binding(path) };
+        Grid.SetColumn(text, column);
+        text.Classes.AddRange(classes);
+        return text;
+    }
+
+    private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key)
+    {
+        // A localized value that comes back as a binding is bound, so the text follows later
+        // language changes. Any other value is set once.
+        var value = new TExtension(key).ProvideValue(null!);
+        if (value is IBinding binding) target.Bind(property, binding);
+        else target.SetValue(property, value);
+    }
+}

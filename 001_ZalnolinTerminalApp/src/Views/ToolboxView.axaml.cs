@@ -1,0 +1,114 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using Zalnolin.Terminal.App.ViewModels;
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace Zalnolin.Terminal.App.Views;
+
+public partial class ToolboxView : UserControl
+{
+    public ToolboxView() { InitializeComponent(); }
+
+    /// <summary>
+    /// Resolves through the window's DataContext, not this control's, so it is null until the view
+    /// is attached to a visual tree.
+    /// </summary>
+    private MainViewModel? Main => TopLevel.GetTopLevel(this)?.DataContext as MainViewModel;
+    private ToolboxViewModel? Box => DataContext as ToolboxViewModel;
+
+    private async void OnExportHistory(object? sender, RoutedEventArgs e)
+    {
+        var history = Box?.History;
+        var topLevel = TopLevel.GetTopLevel(this);
+        if (history is null || topLevel?.StorageProvider is not { } storage) return;
+        // Falls back to "account" when no account is current, so the suggested file name still has
+        // a value.
+        var account = Main?.Session.Account.Current?.Account.Login ?? "account";
+        var file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = "Export history",
+            SuggestedFileName = history.ExportFileName(account),
+            DefaultExtension = "csv",
+            FileTypeChoices = new[]
+            {
+                new FilePickerFileType("CSV file") { Patterns = new[] { "*.csv" } },
+            },
+        });
+        // Null means the user dismissed the picker; nothing is written.
+        if (file is null) return;
+        // The writer is declared after the stream, so it is disposed first and flushes its buffer
+        // before the stream closes.
+        await using var stream = await file.OpenWriteAsync();
+        // Passing true writes a UTF-8 byte-order mark at the start of the file.
+        await using var writer = new StreamWriter(stream, new UTF8Encoding(true));
+        await writer.WriteAsync(history.ExportCsv());
+    }
+
+    private async void OnCopyJournal(object? sender, RoutedEventArgs e)
+    {
+        // Only rows marked Visible are copied, one per line with tab-separated fields. Null Box
+        // leaves lines null and nothing is copied.
+        var lines = Box?.Journal.Where(r => r.Visible)
+            .Select(r => $"{r.TimeText}\t{r.Source}\t{r.Level}\t{r.Message}");
+        if (lines is not null && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
+            await clipboard.SetTextAsync(string.Join(Environment.NewLine, lines));
+    }
+
+    private void OnCloseAllNet(object? sender, RoutedEventArgs e) => Main?.CloseAll();
+    private void OnCloseSymbol(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf<ExposureRow>(sender) is { } row) Main?.CloseSymbol(row);
+    }
+    /// <summary>
+    /// Rows come from the sender's DataContext, so one handler serves every row template; a wrong
+    /// row type yields null and the action is skipped.
+    /// </summary>
+    private static T? RowOf<T>(object? sender) where T : class => (sender as Control)?.DataContext as T;
+
+    private void OnPositionDoubleTapped(object? sender, TappedEventArgs e)
+    {
+        if (RowOf<PositionRow>(sender) is { } row) Main?.EditPosition(row);
+    }
+
+    private void OnOrderDoubleTapped(object? sender, TappedEventArgs e)
+    {
+        if (RowOf<OrderRow>(sender) is { } row) Main?.EditOrder(row);
+    }
+
+    private void OnModifyPosition(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf<PositionRow>(sender) is { } row) Main?.EditPosition(row);
+    }
+
+    private void OnClosePosition(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf<PositionRow>(sender) is { } row) Main?.ClosePositionQuick(row);
+    }
+
+    private void OnModifyOrder(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf<OrderRow>(sender) is { } row) Main?.EditOrder(row);
+    }
+
+    private void OnDeleteOrder(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf<OrderRow>(sender) is { } row) Main?.CancelOrderQuick(row);
+    }
+
+    private void OnNewOrder(object? sender, RoutedEventArgs e)
+    {
+        // With no position or order row, or a symbol missing from the catalog, the new-order
+        // dialog opens with null.
+        var symbol = RowOf<PositionRow>(sender)?.Symbol ?? RowOf<OrderRow>(sender)?.Symbol;
+        if (Main is { } main)
+            main.OpenNewOrder(symbol is not null && main.Session.Catalog.TryGet(symbol, out var info)
+                ? info : null);
+    }
+
+    private void OnCloseAll(object? sender, RoutedEventArgs e) => Main?.CloseAll();
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Zalnolin.Terminal.App.Views;
+
+public partial class TradeEditWindow : Window
+{
+}

@@ -1,0 +1,27 @@
+namespace Zalnolin.Terminal.Core.Connection;
+
+/// <summary>
+/// Status is the HTTP status; Code is the mapped value of CodeText, and ServerMessage is the
+/// server's own wording.
+/// </summary>
+public sealed class ApiException : Exception
+{
+    public int Status { get; }
+
+    public ApiErrorCode Code { get; }
+
+    public string? CodeText { get; }
+
+    public string? ServerMessage { get; }
+}
+
+/// <summary>
+/// IsTimeout distinguishes a timed-out request from other transport failures.
+/// </summary>
+public sealed class TransportException(string message, bool isTimeout, Exception? inner = null)
+    : Exception(message, inner)
+{
+    public bool IsTimeout { get; } = isTimeout;
+}
+
+public sealed class StreamAuthException(string message) : Exception(message);
