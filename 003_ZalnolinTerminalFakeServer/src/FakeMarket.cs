@@ -15,12 +15,12 @@ public sealed class FakeMarket
     private readonly long[] _pow;          // 10^digits, per symbol
     private readonly double _tickScale;
 
-    public FakeMarket(IReadOnlyList<FakeSymbol> symbols, int seed, long nowMs, double tickScale = 6.0)
+    public FakeMarket(IReadOnlyList<FakeSymbol> symbols, int seed, Func<long> nowMs, double tickScale = 6.0)
     {
         Symbols = symbols;
         _rng = new Random(seed);
         Seed = seed;
-        NowMs = nowMs;
+        _nowMs = nowMs;
         _tickScale = tickScale;
         _pow = symbols.Select(s => Pow10(s.Digits)).ToArray();
         // Start prices become integer points on the symbol grid; the cast truncates, so 1.234567
@@ -30,7 +30,8 @@ public sealed class FakeMarket
 
     public IReadOnlyList<FakeSymbol> Symbols { get; }
     public int Seed { get; }
-    public long NowMs { get; }
+    private readonly Func<long> _nowMs;
+    public long NowMs => _nowMs();
 
     public int IndexOf(string name)
     {

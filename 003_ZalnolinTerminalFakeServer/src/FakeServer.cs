@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Zalnolin.Terminal.Core.Connection;
 using Zalnolin.Terminal.Core.Protocol;
-using Zalnolin.Terminal.Core.Rest;
 
 namespace Zalnolin.Terminal.FakeServer;
 

@@ -66,8 +66,8 @@ public static class FakeSymbols
         for (int i = list.Count; i < total; i++)
             list.Add(new FakeSymbol(
                 Name: $"SYN{i:000}", Description: $"Synthetic {i}", Category: "synthetic",
-                Base: "SYN", Profit: "USD", Digits: 5, ContractSize: 100000m, VolumeMin: 0.01m, VolumeMax: 100m, VolumeStep: 0.01m,
-                SpreadPoints: 15, BidDeltaCap: 20, LotDecimals: 100, BidBase: 1.0000m + i / 1000m, Volatility: 0.1));
+                Base: "SYN", Quote: "USD", Digits: 5, ContractSize: 100000m, MinLot: 0.01m, MaxLot: 100m, LotStep: 0.01m,
+                SpreadPoints: 15, StopsLevelPoints: 20, MaxLeverage: 100, StartPrice: 1.0000m + i / 1000m, VolAnnual: 0.1));
         // Each synthetic bid rises 0.001 per index, so SYN026 starts at 1.026 and SYN100 at 1.100.
         return list;
     }

@@ -341,7 +341,7 @@ public sealed class FakeTradingServer : IAsyncDisposable
                     var aL = Auth(req);
                     return (200, HistoryPage(aL.Ledger, x => x.Id, x => x.Time, q).Select(l => new
                     {
-                        id = l.Id, accountId = aL.Id, type = l.Type, category = "balance",
+                        id = l.Id, accountId = aL.Id, type = l.Type, bucket = "balance",
                         amount = l.Amount, balanceAfter = l.BalanceAfter, currency = "USD",
                         docRef = (string?)null, idempotencyKey = $"idem-{l.Id}", note = l.Note,
                         actor = "staff:finance-7", time = l.Time
@@ -395,7 +395,7 @@ public sealed class FakeTradingServer : IAsyncDisposable
                         // A partial close must be a whole multiple of the lot step. A close of the
                         // full remaining volume is always allowed, even when that volume is
                         // off-step.
-                        if (lotsC is { } cl && (cl <= 0 || cl > p.Volume || (cl != p.Volume && cl % Units.Scaled.From(cSymp.LotStep) != 0)))
+                        if (lotsC is { } cl && (cl <= 0 || cl > p.Volume || (cl != p.Volume && cl % Units.Scaled.From(cSymp.LotStep, 4) != 0)))
                             throw new FakeApiError(400, "bad_volume", "close volume must be in lot steps and not more than the position");
                         var t = CloseLocked(acC, p, lotsC ?? p.Volume, "closed");
                         return (200, new CloseResultDto(t, Snapshot(acC)));
@@ -428,7 +428,7 @@ public sealed class FakeTradingServer : IAsyncDisposable
                         var s = Market.IndexOf(o.Symbol);
                         var request = ProtocolJson.Deserialize<ModifyOrderRequest>(rawO);
                         var digits = Market.Symbols[s].Digits;
-                        var price = ParsePrice(request.Price, digits);
+                        var price = request.Price is null ? o.Price : ParsePrice(request.Price, digits);
                         var sl = Level(request.Sl, digits);
                         var tp = Level(request.Tp, digits);
                         CheckPendingPrice(s, o.Type, price);
@@ -500,7 +500,7 @@ public sealed class FakeTradingServer : IAsyncDisposable
         if (_rejectNext is { } code)
         {
             _rejectNext = null;
-            Emit(a, new { t = "ev", accountId = a.Id, kind = "order_rejected", code });
+            Emit(a, new { t = "ev", accountId = a.Id, kind = "order_rejected", error = code });
             throw new FakeApiError(code == "outcome_unknown" ? 503 : 400, code, "rejected by the fake server");
         }
         var idx = Market.IndexOf(req.Symbol);
@@ -509,7 +509,7 @@ public sealed class FakeTradingServer : IAsyncDisposable
         var vol = ParseLots(req.Lots);
         // Volumes are scaled integers, with 10000 equal to one lot (see Lots). For example, a lot
         // step of 0.01 becomes 100, and 0.15 lots becomes 1500, which passes the step check.
-        var min = Units.Scaled.From(sym.MinLot), max = Units.Scaled.From(sym.MaxLot), step = Units.Scaled.From(sym.LotStep);
+        long min = Units.Scaled.From(sym.MinLot, 4), max = Units.Scaled.From(sym.MaxLot, 4), step = Units.Scaled.From(sym.LotStep, 4);
         if (vol < min || vol > max || vol % step != 0)
             throw new FakeApiError(400, "bad_volume", $"volume must be {sym.MinLot} to {sym.MaxLot} in steps of {sym.LotStep}");
         var sl = Level(req.Sl, sym.Digits);
@@ -623,7 +623,7 @@ public sealed class FakeTradingServer : IAsyncDisposable
             Lots(vol), Market.ToPrice(close, idx), NowMs, profit, 0m, 0m, "client", p.Comment);
         a.Deals.Add(deal);
         a.Dirty = true;
-        Emit(a, new { t = "ev", accountId = a.Id, kind, deal, closed = full });
+        Emit(a, new { t = "ev", accountId = a.Id, kind, deal, full });
         return deal;
     }
 
@@ -889,7 +889,7 @@ public sealed class FakeTradingServer : IAsyncDisposable
 
     private static long ParseLots(string s)
     {
-        try { return Units.Scaled.Parse(s); }
+        try { return Units.Volume.ParseLots(s); }
         catch (Exception e) when (e is Units.UnitsRangeException or OverflowException) { throw new FakeApiError(400, "bad_volume", "invalid value " + s); }
     }
 

@@ -4,15 +4,16 @@ namespace Zalnolin.Terminal.Core.Connection;
 /// Status is the HTTP status; Code is the mapped value of CodeText, and ServerMessage is the
 /// server's own wording.
 /// </summary>
-public sealed class ApiException : Exception
+public sealed class ApiException(int status, string? codeText, string? serverMessage)
+    : Exception($"{status} {codeText}: {serverMessage}")
 {
-    public int Status { get; }
+    public int Status { get; } = status;
 
-    public ApiErrorCode Code { get; }
+    public ApiErrorCode Code { get; } = ApiErrorCodes.Parse(codeText);
 
-    public string? CodeText { get; }
+    public string? CodeText { get; } = codeText;
 
-    public string? ServerMessage { get; }
+    public string? ServerMessage { get; } = serverMessage;
 }
 
 /// <summary>

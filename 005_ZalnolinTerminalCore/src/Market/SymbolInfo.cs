@@ -26,7 +26,7 @@ public sealed record SymbolInfo(
 {
     public static SymbolInfo FromDto(int index, SymbolDto d) => new(
         index, d.Name, d.Description, d.Category, d.Digits, d.ContractSize,
-        Scaled.From(d.MinLot), Scaled.From(d.MaxLot), Scaled.From(d.LotStep),
+        Scaled.From(d.MinLot, 4), Scaled.From(d.MaxLot, 4), Scaled.From(d.LotStep, 4),
         d.StopsLevelPoints, d.FreezeLevelPoints, d.SpreadPoints,
         d.Tradable, d.Base, d.Quote);
 

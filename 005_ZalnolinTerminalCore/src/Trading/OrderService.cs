@@ -163,7 +163,7 @@ public sealed class OrderService
         ApiException? e = outcome.Error;
         // A 404 with a real error code means a known target was missing; only a 404 without one is
         // read as the endpoint being absent.
-        if (e is { Status: 404 } && e.Code is not (ApiErrorCode.UnknownAlphabet or ApiErrorCode.Unspecified))
+        if (e is { Status: 404 } && e.Code is ApiErrorCode.NotFound or ApiErrorCode.Other)
         {
             // Only the message is replaced; the kind and error stay as rejected, so callers still
             // see the failure.
@@ -215,7 +215,7 @@ public sealed class OrderService
         catch (ApiException e) when (e.Code == ApiErrorCode.OutcomeUnknown)
         {
             OrderOutcome u = await UnknownAsync(id, what, "the server could not confirm it", ct).ConfigureAwait(false);
-            return new TradeOutcome(TradeOutcomeKind.Unknown, id, u.Message, null, null);
+            return new TradeOutcome(TradeOutcomeKind.Unknown, id, u.Message!, null, null);
         }
         catch (ApiException e)
         {
@@ -228,7 +228,7 @@ public sealed class OrderService
             OrderOutcome u = await UnknownAsync(id, what,
                 e.IsTimeout ? "no answer from the server in time" : "connection lost while sending",
                 ct).ConfigureAwait(false);
-            return new TradeOutcome(TradeOutcomeKind.Unknown, id, u.Message, null, null);
+            return new TradeOutcome(TradeOutcomeKind.Unknown, id, u.Message!, null, null);
         }
         finally
         {

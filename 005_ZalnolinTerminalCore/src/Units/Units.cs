@@ -25,7 +25,6 @@ namespace Zalnolin.Terminal.Core.Units;
 // Intermediates are BigInteger, so a multiply before a divide never overflows.
 // =============================================================================
 
-public enum Rounding { HalfEven, Down, Up, Floor, Ceil, HalfUp }
 
 public sealed class UnitsRangeException : ArgumentException
 {

@@ -1,0 +1,137 @@
+using Zalnolin.Terminal.Core.Connection;
+using Zalnolin.Terminal.Core.History;
+using Zalnolin.Terminal.Core.Protocol;
+using Zalnolin.Terminal.Core.Trading;
+using Zalnolin.Terminal.FakeServer;
+using Xunit;
+
+namespace Zalnolin.Terminal.Tests;
+
+/// <summary>The sample session end to end: REST over the fake's handler, the stream over its connector.</summary>
+public sealed class SessionTests : IAsyncLifetime
+{
+    private FakeTradingServer _fake = null!;
+    private TerminalSession _session = null!;
+
+    public async Task InitializeAsync()
+    {
+        (_session, _fake) = Sample.Start();
+        await _session.LoginAsync("800017", "sample");
+        await _session.LoadDailyOpensAsync();
+        _session.StartStream();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _session.DisposeAsync();
+        await _fake.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task SignsInWithSymbolsQuotesAndTheSeededAccount()
+    {
+        Assert.Equal(26, _session.Catalog.Count);
+        Assert.True(_session.Catalog.TryGet("EURUSD", out var eur));
+        Assert.True(_session.Quotes.Get(eur.Index).HasQuote);
+        Assert.True(_session.DailyOpen[eur.Index] > 0);
+        var state = _session.Account.Current!;
+        Assert.Equal(10000m, state.Account!.Balance);
+        Assert.Equal(["EURUSD", "XAUUSD", "US30", "USDJPY"], state.Positions.Select(p => p.Symbol));
+        Assert.Equal("GBPUSD", Assert.Single(state.Orders).Symbol);
+
+        await Sample.Until(() => _session.Stream!.Status == ConnectionStatus.Online);
+        var before = _session.Quotes.Get(eur.Index).Bid;
+        _fake.SetMid("EURUSD", before + 500);
+        await Sample.Until(() => _session.Quotes.Get(eur.Index).Bid != before);
+    }
+
+    [Fact]
+    public async Task PlacesModifiesAndClosesPositionsAndPendingOrders()
+    {
+        Assert.True(_session.Catalog.TryGet("EURUSD", out var eur));
+        var placed = await _session.Orders.PlaceAsync(new OrderTicket(eur, OrderKind.Market, OrderSide.Buy, 1000));
+        Assert.Equal(OrderOutcomeKind.Filled, placed.Kind);
+        var id = placed.Result!.Position!.Id;
+        var bid = _session.Quotes.Get(eur.Index).Bid;
+
+        var modified = await _session.Orders.ModifyPositionAsync(eur, id, bid - 1000, null);
+        Assert.Equal(TradeOutcomeKind.Done, modified.Kind);
+        Assert.Equal(bid - 1000, _fake.PositionsOf().Single(p => p.Id == id).Sl);
+
+        var closed = await _session.Orders.ClosePositionAsync(eur, id, null);
+        Assert.Equal(TradeOutcomeKind.Done, closed.Kind);
+        Assert.DoesNotContain(_session.Account.Current!.Positions, p => p.Id == id);
+
+        var limit = await _session.Orders.PlaceAsync(new OrderTicket(eur, OrderKind.BuyLimit, null, 1000, bid - 2000));
+        Assert.Equal(OrderOutcomeKind.Placed, limit.Kind);
+        var orderId = limit.Result!.Order!.Id;
+        Assert.Equal(TradeOutcomeKind.Done,
+            (await _session.Orders.ModifyOrderAsync(eur, orderId, bid - 3000, null, null, null)).Kind);
+        Assert.Equal(bid - 3000, _fake.OrdersOf().Single(o => o.Id == orderId).Price);
+        Assert.Equal(TradeOutcomeKind.Done, (await _session.Orders.CancelOrderAsync(eur, orderId)).Kind);
+        Assert.DoesNotContain(_session.Account.Current!.Orders, o => o.Id == orderId);
+    }
+
+    [Fact]
+    public async Task RefusalsComeBackAsTheServerWordsThem()
+    {
+        Assert.True(_session.Catalog.TryGet("EURUSD", out var eur));
+        var tooBig = await _session.Orders.PlaceAsync(new OrderTicket(eur, OrderKind.Market, OrderSide.Buy, 100 * 10000));
+        Assert.Equal(OrderOutcomeKind.Rejected, tooBig.Kind);
+        Assert.Equal(ApiErrorCode.NoMoney, tooBig.Error!.Code);
+
+        _fake.RejectNextOrder("outcome_unknown");
+        var unknown = await _session.Orders.PlaceAsync(new OrderTicket(eur, OrderKind.Market, OrderSide.Sell, 1000));
+        Assert.Equal(OrderOutcomeKind.Unknown, unknown.Kind);
+
+        var rest = new TerminalRestClient(new HttpClient(_fake.Handler), FakeTradingServer.BaseUri);
+        var wrong = await Assert.ThrowsAsync<ApiException>(() => rest.LoginAsync(new LoginRequest("800017", "nope")));
+        Assert.Equal(ApiErrorCode.BadCredentials, wrong.Code);
+    }
+
+    [Fact]
+    public async Task HistoryPagesThroughEveryDeal()
+    {
+        _fake.SeedManyDeals(1200);
+        var data = await new HistoryLoader(_session.Rest).LoadAsync(0, long.MaxValue);
+        // 24 seeded trades (one closed in two parts) make 49 deals, the 4 open positions 4 more.
+        Assert.Equal(1200 + 49 + 4, data.Deals.Count);
+        Assert.Equal(data.Deals.Count, data.Deals.Select(d => d.Id).Distinct().Count());
+        Assert.Equal(4, data.Ledger.Count);
+        Assert.All(data.Ledger, l => Assert.Equal("balance", l.Bucket));
+        Assert.False(data.Truncated);
+    }
+
+    [Fact]
+    public async Task StreamComesBackWithARenewedTokenAfterARestart()
+    {
+        await Sample.Until(() => _session.Stream!.Status == ConnectionStatus.Online);
+        var token = _session.Rest.Token;
+        _fake.Restart();
+        await Sample.Until(() => _session.Rest.Token != token && _session.Stream!.Status == ConnectionStatus.Online);
+        Assert.Equal(2, _fake.StreamConnects);
+    }
+}
+
+/// <summary>The sample's wiring, as the App's SessionFactory.Sample does it.</summary>
+internal static class Sample
+{
+    public static (TerminalSession, FakeTradingServer) Start()
+    {
+        var fake = new FakeTradingServer(null, new() { MoveProbability = 0.15 });
+        fake.SeedSamplePositions();
+        fake.SeedSampleHistory();
+        var client = new TerminalRestClient(new HttpClient(fake.Handler), FakeTradingServer.BaseUri,
+            retryBackoff: TimeSpan.FromSeconds(10));
+        return (new TerminalSession(client, fake.Connector), fake);
+    }
+
+    public static async Task Until(Func<bool> done, int ms = 5000)
+    {
+        for (var waited = 0; !done(); waited += 20)
+        {
+            if (waited > ms) throw new TimeoutException("condition not met");
+            await Task.Delay(20);
+        }
+    }
+}
