@@ -42,6 +42,14 @@ public partial class App : Avalonia.Application
                 Dispatcher.UIThread.Post(() => loginVm.UseServerList(fresh));
             });
 
+        // A listed server's "Fastest" entry: every access point is pinged, the quickest answers.
+        loginVm.PickFastest = async server =>
+        {
+            using var http = new HttpClient();
+            var pings = await Task.WhenAll(server.AccessPoints.Select(async a => (a, ms: await ServerDirectory.PingAsync(http, a.Address))));
+            return pings.OrderBy(p => p.ms ?? int.MaxValue).First().a;
+        };
+
         var login = new Views.LoginWindow { DataContext = loginVm };
         loginVm.SignedIn += handle =>
         {
@@ -58,7 +66,7 @@ public partial class App : Avalonia.Application
     {
         var vm = CreateMain(handle);
         vm.Updater = new VelopackUpdater(VelopackUpdater.FeedFromBuild());
-        vm.CheckForUpdatesAsync(startup: true);
+        _ = vm.CheckForUpdatesAsync(quiet: true);
 
         var main = new Views.MainWindow(vm);
         // Signing in again passes this window as the one to replace; it closes only after the new
@@ -208,7 +216,7 @@ public partial class App : Avalonia.Application
         // Used only when no workspace was restored. If an OpenChart adds no chart, the count check
         // below leaves the selection unset.
         vm.OpenChart("EURUSD", Timeframe.H1, Charts.ChartType.Bars);
-        vm.OpenChart("XAUUSD", Timeframe.M10);
+        vm.OpenChart("XAUUSD", Timeframe.M15);
         if (vm.Charts.Count > 0) vm.SelectedChart = vm.Charts[0];
         return vm;
     }

@@ -7,6 +7,8 @@ namespace Zalnolin.Terminal.App.Services;
 /// is an interface so everything that should not make sound in tests can have a
 /// silent one.
 /// </summary>
+public enum SoundKind { Done, Refused, Unknown, Alert }
+
 public interface ISoundPlayer
 {
     void Play(SoundKind kind);
@@ -52,6 +54,13 @@ public sealed class WindowsSoundPlayer : ISoundPlayer
         catch (DllNotFoundException) { }            // winmm missing: run silent
         catch (EntryPointNotFoundException) { }
     }
+}
+
+/// <summary>Picks the player this platform has.</summary>
+public static class SoundKit
+{
+    public static ISoundPlayer Best() =>
+        OperatingSystem.IsWindows() ? new WindowsSoundPlayer() : new SilentSoundPlayer();
 }
 
 public static class Tones

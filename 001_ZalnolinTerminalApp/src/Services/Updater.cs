@@ -4,6 +4,8 @@ using Velopack.Sources;
 
 namespace Zalnolin.Terminal.App.Services;
 
+public enum UpdateStatus { Off, UpToDate, Ready, Failed }
+
 /// <summary>
 /// Outcome of one check-and-download pass.
 /// </summary>

@@ -15,7 +15,9 @@ namespace Zalnolin.Terminal.App.Services;
 public sealed class WorkspaceStore(string? root = null)
 {
     public const int MaxCharts = 32, MaxIndicators = 16, MaxNameLength = 40;
-    private readonly string _root = root ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TidegatePro");
+    /// <summary>The terminal's data folder on this computer; every store writes under it.</summary>
+    public static string DefaultRoot { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TidegatePro");
+    private readonly string _root = root ?? DefaultRoot;
 
     private string AccountDir(string key) => Path.Combine(_root, "workspaces", Safe(key));
     private string ProfileDir(string key) => Path.Combine(AccountDir(key), "profiles");
@@ -39,7 +41,7 @@ public sealed class WorkspaceStore(string? root = null)
     /// separators or "..". Distinct keys can collide, for example "a/b" and "a:b" both become
     /// "a_b".
     /// </summary>
-    private static string Safe(string s) => new string(s.Select(ch => char.IsLetterOrDigit(ch) || ch is ' ' or '-' or '.' or '_' ? ch : '_').ToArray())
+    internal static string Safe(string s) => new string(s.Select(ch => char.IsLetterOrDigit(ch) || ch is ' ' or '-' or '.' or '_' ? ch : '_').ToArray())
         .Trim();
 
     // Workspace
@@ -155,7 +157,7 @@ public sealed class WorkspaceStore(string? root = null)
     };
     private sealed record FileV1<T>(int Version, T Value);
 
-    private static T? Read<T>(string path) where T : class
+    internal static T? Read<T>(string path) where T : class
     {
         try
         {
@@ -178,7 +180,7 @@ public sealed class WorkspaceStore(string? root = null)
     /// leaves the previous file intact rather than a truncated one; an existing ".tmp" is simply
     /// overwritten.
     /// </summary>
-    private static bool Write<T>(string path, T value)
+    internal static bool Write<T>(string path, T value)
     {
         try
         {

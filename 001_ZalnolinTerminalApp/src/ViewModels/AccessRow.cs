@@ -7,17 +7,17 @@ namespace Zalnolin.Terminal.App.ViewModels;
 /// signal bars.</summary>
 public sealed partial class AccessRow : ObservableObject
 {
-    public AccessRow(string name, AccessPoint point, bool isCurrent)
+    public AccessRow(string name, AccessPoint? point, bool current)
     {
         Name = name;
         Point = point;
-        IsCurrent = isCurrent;
+        IsCurrent = current;
         // Shown until the first SetPing call, so a fresh entry reads as still measuring.
         _pingText = "…";
     }
 
     public string Name { get; }
-    public AccessPoint Point { get; }
+    public AccessPoint? Point { get; }
     public bool IsCurrent { get; }
 
     [ObservableProperty]

@@ -6,6 +6,7 @@ using Avalonia.Data.Converters;
 using Zalnolin.Terminal.Core.Alerts;
 using Zalnolin.Terminal.Core.Market;
 using Zalnolin.Terminal.Core.Trading;
+using Zalnolin.Terminal.Core.Units;
 using SymbolList = System.Collections.Generic.IReadOnlyList<Zalnolin.Terminal.Core.Market.SymbolInfo>;
 
 namespace Zalnolin.Terminal.App.ViewModels;
@@ -77,9 +78,9 @@ public sealed partial class AlertsViewModel : ObservableObject
         var q = _quotes().Get(s.Index);
         // With no live quote the price is cleared rather than left from the previous symbol.
         if (!q.HasQuote) { PriceText = ""; return; }
-        // Alerts for crossing up or crossing down start from the bid. Every other condition starts
+        // Bid conditions start from the bid. Every other condition starts
         // from the ask.
-        var arm = (AlertCondition)ConditionIndex is AlertCondition.CrossesUp or AlertCondition.CrossesDown
+        var arm = (AlertCondition)ConditionIndex is AlertCondition.BidAtOrAbove or AlertCondition.BidAtOrBelow
             ? true : false;
         PriceText = s.FormatPrice(arm ? q.Bid : q.Ask);
     }
@@ -117,6 +118,23 @@ public sealed partial class AlertsViewModel : ObservableObject
     {
         // Requests the opposite of the row's Active flag.
         if (row is not null) Book.SetEnabled(row.Id, !row.Active);
+    }
+
+    /// <summary>Rebuilds the rows from the book, newest state of each alert.</summary>
+    private void Refresh()
+    {
+        Rows.Clear();
+        foreach (var a in Book.Alerts)
+        {
+            var digits = _catalog.TryGet(a.Symbol, out var s) ? s.Digits : 0;
+            var triggered = a.TriggeredAt is not null;
+            var state = triggered ? "Triggered at " + Price.Format(a.TriggeredPrice ?? 0, digits)
+                : a.Enabled ? "Active" : "Off";
+            Rows.Add(new AlertRow(a.Id, a.Symbol, PriceAlert.ConditionText(a.Condition),
+                Price.Format(a.PricePoints, digits), state, a.IsActive, triggered, a.Enabled));
+        }
+        HasAlerts = Rows.Count > 0;
+        CountText = Rows.Count == 1 ? "1 alert" : $"{Rows.Count} alerts";
     }
 
     partial void OnNewSymbolChanged(SymbolInfo? value) => FillPrice();

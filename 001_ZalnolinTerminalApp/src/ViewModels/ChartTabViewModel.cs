@@ -6,6 +6,7 @@ using Zalnolin.Terminal.Core;
 using Zalnolin.Terminal.Core.Connection;
 using Zalnolin.Terminal.Core.Market;
 using Zalnolin.Terminal.Core.Protocol;
+using Units = Zalnolin.Terminal.Core.Units;
 
 namespace Zalnolin.Terminal.App.ViewModels;
 
@@ -165,11 +166,11 @@ public sealed partial class ChartTabViewModel : ObservableObject
         {
             bool buy = p.Side == "buy";
             string side = $"#{p.Id} {(buy ? "buy" : "sell")} {Fmt.Lots(p.Lots)}";
-            lines.Add(new TradeLine($"p{p.Id}", TradeLineKind.Entry, p.Id, false, buy, Px(p.OpenPrice), side));
+            lines.Add(new TradeLine($"p{p.Id}", TradeLineKind.Entry, p.Id, false, buy, Px(p.OpenPrice), side, Draggable: true));
             if (p.Sl is { } sl)
-                lines.Add(new TradeLine($"p{p.Id}sl", TradeLineKind.Sl, p.Id, false, buy, Px(sl), $"#{p.Id} SL"));
+                lines.Add(new TradeLine($"p{p.Id}sl", TradeLineKind.StopLoss, p.Id, false, buy, Px(sl), $"#{p.Id} SL", Draggable: true));
             if (p.Tp is { } tp)
-                lines.Add(new TradeLine($"p{p.Id}tp", TradeLineKind.Tp, p.Id, false, buy, Px(tp), $"#{p.Id} TP"));
+                lines.Add(new TradeLine($"p{p.Id}tp", TradeLineKind.TakeProfit, p.Id, false, buy, Px(tp), $"#{p.Id} TP", Draggable: true));
         }
         foreach (PendingOrderDto o in orders.Where(o => o.Symbol == Symbol.Name).OrderBy(o => o.Id))
         {
@@ -179,11 +180,11 @@ public sealed partial class ChartTabViewModel : ObservableObject
             string order = $"#{o.Id} {o.Type.Replace('_', ' ')} {Fmt.Lots(o.Lots)}";
             // The Ids use a "p" or "o" prefix and an "sl"/"tp" suffix, so a position and an order
             // with the same number stay distinct.
-            lines.Add(new TradeLine($"o{o.Id}", TradeLineKind.Order, o.Id, true, buy, Px(o.Price), order));
+            lines.Add(new TradeLine($"o{o.Id}", TradeLineKind.Pending, o.Id, true, buy, Px(o.Price), order, Draggable: true));
             if (o.Sl is { } osl)
-                lines.Add(new TradeLine($"o{o.Id}sl", TradeLineKind.Sl, o.Id, true, buy, Px(osl), $"#{o.Id} SL"));
+                lines.Add(new TradeLine($"o{o.Id}sl", TradeLineKind.StopLoss, o.Id, true, buy, Px(osl), $"#{o.Id} SL", Draggable: true));
             if (o.Tp is { } otp)
-                lines.Add(new TradeLine($"o{o.Id}tp", TradeLineKind.Tp, o.Id, true, buy, Px(otp), $"#{o.Id} TP"));
+                lines.Add(new TradeLine($"o{o.Id}tp", TradeLineKind.TakeProfit, o.Id, true, buy, Px(otp), $"#{o.Id} TP", Draggable: true));
         }
         Model.SetTradeLines(lines);
     }

@@ -178,7 +178,7 @@ public sealed partial class HistoryViewModel : ObservableObject
 
         // The first ten characters of the formatted time are taken as the date part; with "All
         // history" the start is left out.
-        PeriodText = Period == HistoryPeriod.All ? "All history to " + Fmt.Time(data.To)[..10] + " (server time)"
+        PeriodText = Period == HistoryPeriod.AllHistory ? "All history to " + Fmt.Time(data.To)[..10] + " (server time)"
                                                  : Fmt.Time(data.From)[..10] + " to " + Fmt.Time(data.To)[..10] + " (server time)";
 
         TruncatedNote = data.Truncated ? "Showing the newest " + _loader.MaxRows.ToString("N0", CultureInfo.InvariantCulture) + " deals of this period. Choose a shorter period to see older ones." : null;
@@ -239,7 +239,7 @@ public sealed partial class HistoryViewModel : ObservableObject
     {
         // Before the first successful load there is no period in the name, e.g.
         // "history-123-deals.csv".
-        var range = _data is null ? "" : Period == HistoryPeriod.All ? "-all-" + Fmt.Time(_data.To)[..10]
+        var range = _data is null ? "" : Period == HistoryPeriod.AllHistory ? "-all-" + Fmt.Time(_data.To)[..10]
                                                                      : "-" + Fmt.Time(_data.From)[..10] + "-" + Fmt.Time(_data.To)[..10];
         return $"history-{login}-{(IsDeals ? "deals" : "positions")}{range}.csv";
     }

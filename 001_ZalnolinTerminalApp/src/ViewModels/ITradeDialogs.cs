@@ -5,7 +5,7 @@ namespace Zalnolin.Terminal.App.ViewModels;
 /// <summary>
 /// Danger flags a destructive action; how it is styled is left to the view.
 /// </summary>
-public sealed record ConfirmRequest(string Title, string Message, string ConfirmText, bool Danger);
+public sealed record ConfirmRequest(string Title, string Message, string ConfirmText, bool Danger = false);
 
 /// <summary>Implemented by the view — opens the modal dialogs for order placement, editing,
 /// confirmations and other prompts.</summary>

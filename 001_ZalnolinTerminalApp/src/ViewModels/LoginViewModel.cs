@@ -21,6 +21,19 @@ public sealed partial class LoginViewModel : ObservableObject
 
     public LoginViewModel() : this([], null) { }
 
+    /// <summary>The sample is chosen unless <paramref name="start"/> names a listed server (and an access point).</summary>
+    public LoginViewModel(IReadOnlyList<TradeServer> listed, SignInStart? start)
+    {
+        Servers = [];
+        AccessChoices = [];
+        _selectedServer = null!;
+        UseServerList(listed);
+        if (start?.Login is { } login) Login = login;
+        SelectedServer = Servers.FirstOrDefault(s => s.Kind == ServerKind.Listed && s.Name == start?.Server) ?? Sample;
+        if (AccessChoices.FirstOrDefault(a => a.Point is not null && a.Point.Name == start?.AccessPoint) is { } access)
+            SelectedAccess = access;
+    }
+
     /// <summary>Replaces the listed servers (the always-present sample and manual entries stay first and last), keeping the pick if it still exists.</summary>
     public void UseServerList(IReadOnlyList<TradeServer> listed)
     {
@@ -169,7 +182,7 @@ public sealed partial class LoginViewModel : ObservableObject
         }
         catch (ApiException e)
         {
-            Error = e.Code is ApiErrorCode.InvalidCredentials or ApiErrorCode.AuthenticationRequired
+            Error = e.Code is ApiErrorCode.BadCredentials or ApiErrorCode.Unauthorized
                 ? "Wrong login or password."
                 : e.Code == ApiErrorCode.RateLimited
                     ? "Too many attempts. Wait a minute and try again."

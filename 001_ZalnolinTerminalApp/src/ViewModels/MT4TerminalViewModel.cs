@@ -1,11 +1,6 @@
 using System;
 using Avalonia;
 using Avalonia.Threading;
-using Zalnolin.Terminal.Core.Bridge;
-using Zalnolin.Terminal.Core.Models;
-using Zalnolin.Terminal.Charts.Models;
-using Zalnolin.Terminal.Charts.Renderers;
-using Zalnolin.Terminal.Charts.Services;
 namespace Zalnolin.Terminal.App.ViewModels;
 /// <summary>
 /// Ticket row for Trade History list - IsBalance flag for balance operation rows.

@@ -12,7 +12,6 @@ namespace Zalnolin.Terminal.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    [RelayCommand]
     private void AlertAtMenuPrice()
     {
         var chart = SelectedChart;
@@ -34,10 +33,8 @@ public sealed partial class MainViewModel : ObservableObject
         Alerts.PriceText = MenuPriceText;
     }
 
-    [RelayCommand]
     private void RefreshChart() => SelectedChart?.LoadAsync();
 
-    [RelayCommand]
     private async Task SaveChartPicture()
     {
         if (SelectedChart is { } chart && Dialogs is { } dialogs)
@@ -343,13 +340,13 @@ public sealed partial class MainViewModel : ObservableObject
     private void UpdateStatus()
     {
         var stream = Session.Stream;
-        var status = stream?.Status ?? ConnectionStatus.Disconnected;
-        IsOnline = status == ConnectionStatus.Connected;
+        var status = stream?.Status ?? ConnectionStatus.Offline;
+        IsOnline = status == ConnectionStatus.Online;
         IsReconnecting = status is ConnectionStatus.Connecting or ConnectionStatus.Reconnecting;
-        IsOffline = status is ConnectionStatus.Disconnected or ConnectionStatus.SignedOut;
+        IsOffline = status is ConnectionStatus.Offline or ConnectionStatus.SignedOut;
         ConnectionText = status switch
         {
-            ConnectionStatus.Connected => Loc.T("Connected"),
+            ConnectionStatus.Online => Loc.T("Connected"),
             ConnectionStatus.Connecting => Loc.T("Connecting…"),
             ConnectionStatus.Reconnecting => Loc.T("Reconnecting…"),
             ConnectionStatus.SignedOut => Loc.T("Signed out: sign in again"),

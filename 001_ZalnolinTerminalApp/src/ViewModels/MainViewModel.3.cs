@@ -95,7 +95,7 @@ public sealed partial class MainViewModel : ObservableObject
                     "Modify"))) return null;
 
                 // Hold the line where it was dropped until the server's answer arrives; the finally block clears it.
-                tab.Model.SetLineDrag(new TradeLineDrag(line, price, Held: true));
+                tab.Model.SetLineDrag(new TradeLineDrag(line, price, Sending: true));
                 var outcome = await Session.Orders.ModifyPositionAsync(symbol, position.Id, stop, take);
                 ShowNotice(outcome, $"#{position.Id} {symbol.Name}");
                 return outcome;
@@ -125,7 +125,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (was == points) return null;
 
             // A moved entry must stay on its own side of the live market.
-            if (line.Kind == TradeLineKind.Price)
+            if (line.Kind == TradeLineKind.Pending)
             {
                 if (!quote.HasQuote)
                 {
@@ -149,7 +149,7 @@ public sealed partial class MainViewModel : ObservableObject
                 $"Set the {moved} of order #{pending.Id} {TradeRules.KindText(wasKind).ToLowerInvariant()} {Fmt.Lots(pending.Lots)} {symbol.Name} to {symbol.FormatPrice(points)}{(was is { } ow ? " (now " + symbol.FormatPrice(ow) + ")" : "")}?",
                 "Modify"))) return null;
 
-            tab.Model.SetLineDrag(new TradeLineDrag(line, price, Held: true));
+            tab.Model.SetLineDrag(new TradeLineDrag(line, price, Sending: true));
             // The order's expiry is sent back unchanged, so moving a line never alters how long
             // the order lives.
             var reply = await Session.Orders.ModifyOrderAsync(symbol, pending.Id, wasPrice, tp, sl, pending.Expiry);
@@ -419,7 +419,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void NewOrder(SymbolInfo? symbol) => OpenNewOrder(symbol);
 
-    private OrderTicketViewModel OpenTicket(SymbolInfo symbol, long? volume)
+    private OrderTicketViewModel OpenTicket(SymbolInfo symbol, long? volume = null)
     {
         var vm = new OrderTicketViewModel(Session, symbol, volume, Time);
         Attach(vm);
@@ -484,7 +484,7 @@ public sealed partial class MainViewModel : ObservableObject
         // With one-click off, nothing is sent. The edit window is opened instead of a
         // confirmation.
         if (!OneClickEnabled) { EditPosition(row); return; }
-        var outcome = await Session.Orders.ClosePositionAsync(symbol, row.Dto.Id);
+        var outcome = await Session.Orders.ClosePositionAsync(symbol, row.Dto.Id, null);
         ShowNotice(outcome, $"#{row.Dto.Id} {symbol.Name}");
     }
 
@@ -497,7 +497,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (!OneClickEnabled && !await AskAsync(new ConfirmRequest(
                 "Delete pending order",
                 $"Delete {row.Type} {row.Volume} {row.Symbol} at {row.Price} (order #{row.Ticket})?",
-                "Delete order", Destructive: true))) return;
+                "Delete order", Danger: true))) return;
         var outcome = await Session.Orders.CancelOrderAsync(symbol, row.Dto.Id);
         ShowNotice(outcome, $"order #{row.Dto.Id} {symbol.Name}");
     }
@@ -516,41 +516,9 @@ public sealed partial class MainViewModel : ObservableObject
         if (!await AskAsync(new ConfirmRequest(
                 "Close all positions",
                 $"Close all {n} open position{(n == 1 ? "" : "s")} at market? Each closes at the price the server has when it gets the request.",
-                "Close all", Destructive: true))) return;
+                "Close all", Danger: true))) return;
         var outcome = await Session.Orders.CloseAllAsync();
         ShowNotice(outcome, "close all");
-    }
-
-    /// <summary>
-    /// Close one instrument's positions one by one.
-    /// </summary>
-    [RelayCommand]
-    public async Task CloseSymbol(ExposureRow? row)
-    {
-        if (row is null) return;
-        var orders = Session.Orders;
-        // The list of positions is taken before the question, so any opened while the dialog is up
-        // are not included.
-        var ours = Session.Account.Current?.Positions.Where(p => p.Symbol == row.Name).ToList() ?? [];
-        if (ours.Count == 0) return;
-        if (!OneClickEnabled && !await AskAsync(new ConfirmRequest(
-                $"Close {row.Name} positions",
-                $"Close all {ours.Count} open position{(ours.Count == 1 ? "" : "s")} on {row.Name} at market?",
-                $"Close all {row.Name}", Destructive: true))) return;
-
-        var closed = 0;
-        TradeOutcome? last = null;
-        // The positions are closed one at a time and the loop stops at the first reply that is not
-        // a success. The notice then shows that reply rather than a count.
-        foreach (var p in ours)
-        {
-            last = await orders.ClosePositionAsync(row.Symbol, p.Id);
-            if (last.Kind == TradeOutcomeKind.Succeeded) closed++; else break;
-        }
-        ShowNotice(last is null ? null : (closed == ours.Count
-                ? TradeOutcome.Ok($"Closed {closed} {row.Name} position{(closed == 1 ? "" : "s")}.")
-                : last),
-            row.Name);
     }
 
     /// <summary>
@@ -599,7 +567,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             var symbol = panel.Symbol;
             // The price the trader saw goes with the order.
-            var ticket = new OrderTicket(symbol, OrderKind.Market, side, volume, SeenPrice: seenPrice);
+            var ticket = new OrderTicket(symbol, OrderKind.Market, side, volume, ExpectedPricePoints: seenPrice);
             var placed = await Session.Orders.PlaceAsync(ticket);
             var d = panel.Symbol.Digits;
             PositionDto p;
@@ -610,7 +578,7 @@ public sealed partial class MainViewModel : ObservableObject
                     SetNotice(ResultTone.Success,
                         $"{(p.Side == "buy" ? "Buy" : "Sell")} {Fmt.Lots(p.Lots)} {p.Symbol} filled at {Fmt.PriceOf(p.OpenPrice, d)} · position #{p.Id}");
                     break;
-                case OrderOutcomeKind.Refused:
+                case OrderOutcomeKind.Rejected:
                     // The first letter of the description is capitalised so it can start the
                     // sentence.
                     SetNotice(ResultTone.Refused, $"{char.ToUpperInvariant(ticket.Describe()[0])}{ticket.Describe()[1..]} not accepted: {placed.Message}");
@@ -629,7 +597,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Any outcome that is neither a success nor unknown is shown as refused.
         var tone = r.Kind switch
         {
-            TradeOutcomeKind.Succeeded => ResultTone.Success,
+            TradeOutcomeKind.Done => ResultTone.Success,
             TradeOutcomeKind.Unknown => ResultTone.Unknown,
             _ => ResultTone.Refused,
         };

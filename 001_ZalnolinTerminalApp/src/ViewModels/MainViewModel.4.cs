@@ -75,7 +75,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     // -- updates --------------------------------------------------------
 
-    public IUpdater Updater { get; set; } = NullUpdater.Instance;
+    public IUpdater Updater { get; set; } = new NoUpdater();
 
     public string VersionText => ClientVersion.Text(ClientVersion.Current);
 
@@ -94,20 +94,20 @@ public sealed partial class MainViewModel : ObservableObject
             var result = await Updater.CheckAndDownloadAsync();
             switch (result.Status)
             {
-                case UpdateStatus.Ready:
+                case Services.UpdateStatus.Ready:
                     UpdateVersion = result.Version;
                     UpdateReady = true;
                     SetNotice(ResultTone.Success, $"Version {result.Version} is ready. Restart to update when it suits you (status bar).");
                     return;
-                case UpdateStatus.UpToDate:
+                case Services.UpdateStatus.UpToDate:
                     // Quiet checks stay silent unless an update is ready, so a background check
                     // never interrupts with "up to date" or a failure.
                     if (!quiet) SetNotice(ResultTone.Success, $"This is the newest version ({VersionText}).");
                     return;
-                case UpdateStatus.Off:
+                case Services.UpdateStatus.Off:
                     if (!quiet) SetNotice(ResultTone.Refused, "Updates work in a copy installed with the Tidegate Pro installer. This copy was not.");
                     return;
-                case UpdateStatus.Failed:
+                case Services.UpdateStatus.Failed:
                     if (!quiet) SetNotice(ResultTone.Refused, $"Could not check for updates: {result.Message}");
                     return;
             }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Zalnolin.Terminal.App.Services;
 using Zalnolin.Terminal.Charts;
 using Zalnolin.Terminal.Core.Connection;
@@ -91,7 +92,8 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Closes every position in the row's symbol, at market. The confirmation lists
     /// what is bought, sold and net, because the row's NET figure alone never shows which way
     /// the exposure runs.</summary>
-    private async Task CloseSymbolAsync(ExposureRow row)
+    [RelayCommand]
+    public async Task CloseSymbol(ExposureRow? row)
     {
         // A null row or a symbol the catalog does not know ends the call quietly, with no prompt.
         if (row == null || !Session.Catalog.TryGet(row.Symbol, out var s))

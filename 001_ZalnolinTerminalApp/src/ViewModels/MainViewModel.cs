@@ -12,12 +12,126 @@ using Zalnolin.Terminal.Core.Market;
 using Zalnolin.Terminal.Core.Protocol;
 using Zalnolin.Terminal.Core.State;
 using Zalnolin.Terminal.Core.Trading;
+using Zalnolin.Terminal.Core.Units;
 
 namespace Zalnolin.Terminal.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
+    /// <summary>The template a new chart opens with when one is saved under this name.</summary>
+    public const string DefaultTemplate = "default";
+
     private readonly PriceAlertBook _alertBook;
+    private readonly ChartObjectStore _objectStore;
+    private WorkspaceStore? _workspaceStore;
+    private readonly QuoteSlot[] _buffer;
+    private readonly List<ILiveQuoteTarget> _live;
+    private readonly HashSet<string> _lineBusy;
+    private readonly string _titleAccount;
+    private int _accountVersion, _journalVersion;
+    private bool _dealsDirty, _checking;
+    private long _historyAt, _lastStatusAt, _noticeUntil;
+    private string? _chosenLanguage;
+
+    // Backing fields of the hand-written properties in MainViewModel.5.
+    private bool _isLine, _tiled, _fullScreen, _scanning, _oneClickEnabled, _updateReady, _hasProfiles, _hasTemplates;
+    private bool _showTradeLines, _showMarketWatch, _showNavigator, _showDataWindow, _showToolbox, _showToolbar,
+        _showStatusBar, _showTradePanel;
+    private string _theme;
+    private ObjectKind? _drawTool;
+    private int _lowerLeftTab;
+    private string? _notice, _updateVersion, _currentProfile;
+    private ResultTone _noticeTone;
+    private ChartTabViewModel? _selectedChart;
+
+    [ObservableProperty] private bool _isCandles;
+    [ObservableProperty] private bool _isBars;
+    [ObservableProperty] private bool _crosshairOn;
+    [ObservableProperty] private bool _isOnline;
+    [ObservableProperty] private bool _isReconnecting;
+    [ObservableProperty] private bool _isOffline;
+    [ObservableProperty] private int _selectedToolboxTab;
+    [ObservableProperty] private string _connectionText = "";
+    [ObservableProperty] private string _pingText = "—";
+    [ObservableProperty] private string _serverTimeText = "";
+
+    public MainViewModel(SessionHandle handle, TimeProvider? time, ChartObjectStore objects, WorkspaceStore workspace)
+    {
+        Handle = handle;
+        Time = time ?? TimeProvider.System;
+        _objectStore = objects;
+        _alertBook = new PriceAlertBook();
+        var catalog = Session.Catalog;
+        _buffer = new QuoteSlot[catalog.Count];
+        var account = Session.Account.Current?.Account;
+        _titleAccount = account is null ? handle.ServerName : $"{account.Login}: {account.Name}";
+        _live = [];
+        _lineBusy = [];
+
+        MarketWatch = new MarketWatchViewModel(catalog.Symbols);
+        MarketWatch.ChartRequested += OpenChartFromQuote;
+        MarketWatch.OrderRequested += OpenTicketFromQuote;
+        Toolbox = new ToolboxViewModel(catalog) { History = new HistoryViewModel(Session.Rest, catalog, Time) };
+        Navigator =
+        [
+            new NavNode(account?.Login ?? handle.ServerName, account?.Name, "IconInfo", []),
+            new NavNode(Loc.T("Symbols"), catalog.Count.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                "IconFolder", [.. catalog.Symbols.Select(s => new NavNode(s.Name, s.Description, "IconPlus", []))])
+                { IsExpanded = false },
+            .. Enum.GetValues<IndicatorGroup>().Select(IndicatorFolder),
+        ];
+
+        Charts = [];
+        TimeframeButtons = [.. TimeframeList.Select(TimeframeButtonFor)];
+        DrawToolButtons = [.. Enum.GetValues<ObjectKind>().Select(k => new DrawToolButton(k, "Icon" + k))];
+        DataWindow = new DataWindowViewModel();
+        Profiles = [];
+        Templates = [];
+
+        AccountTitle = account is null ? handle.ServerName : $"{account.Login} · {account.Name}";
+        AccountDetail = account is null ? "" : $"{(account.IsDemo ? Loc.T("Demo") : Loc.T("Real"))} · {account.Currency} · 1:{account.Leverage}";
+        ServerLabel = handle.ServerName;
+        IsSample = handle.IsSample;
+        BrokerWebsite = handle.Server?.Website;
+        BrokerPortal = handle.Server?.Portal;
+        Theme = "system";
+        Settings = new SettingsStore();
+        _soundsOn = _crosshairOn = _showTradeLines = _showTradePanel = true;
+        ApplyPanels(null);
+
+        // The first frame loads the history, as a new deal would.
+        _dealsDirty = true;
+        PingAccess = PingServerAsync;
+        Session.Stream!.TradeEvent += OnDeal;
+        InitWorkspace(workspace);
+        InitAlerts();
+        BuildAccessRows();
+    }
+
+    /// <summary>The chart in front; the toolbar, title and menus follow it.</summary>
+    public ChartTabViewModel? SelectedChart
+    {
+        get => _selectedChart;
+        set
+        {
+            if (ReferenceEquals(_selectedChart, value))
+            {
+                return;
+            }
+
+            var old = _selectedChart;
+            OnPropertyChanging(nameof(SelectedChart));
+            _selectedChart = value;
+            OnSelectedChartChanged(old, value);
+            OnPropertyChanged(nameof(SelectedChart));
+            OnPropertyChanged(nameof(WindowTitle));
+            OnPropertyChanged(nameof(HasChart));
+        }
+    }
+
+    /// <summary>A level from the server in points; none, or zero, is no level.</summary>
+    private static long? TakeLevel(decimal? level, ref int digits) =>
+        level is { } v && v != 0 ? Price.FromDecimal(v, digits) : null;
 
     // ---------------- sounds ----------------
 
@@ -27,7 +141,6 @@ public sealed partial class MainViewModel : ObservableObject
     /// startup. Only the sounds switch decides whether anything plays.</summary>
     public ISoundPlayer Sounds { get; set; } = SoundKit.Best();
 
-    [RelayCommand]
     private void ToggleSounds()
     {
         SoundsOn = !SoundsOn;
@@ -45,7 +158,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     // "New price alert…" opens the alerts tab, prepared for the given symbol,
     // else the selected chart's or the Market Watch selection's.
-    [RelayCommand]
     private void NewAlert(SymbolInfo? symbol)
     {
         var target = symbol ?? SelectedChart?.Symbol ?? MarketWatch.SelectedRow?.Symbol;
@@ -83,7 +195,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // Only the two bid conditions report the bid, and every other condition is
                 // reported against the ask.
-                var side = fired.Condition is AlertCondition.BidAbove or AlertCondition.BidBelow ? "bid" : "ask";
+                var side = fired.Condition is AlertCondition.BidAtOrAbove or AlertCondition.BidAtOrBelow ? "bid" : "ask";
                 var message = $"Alert: {symbol.Name} {PriceAlert.ConditionText(fired.Condition).ToLowerInvariant()} {symbol.FormatPrice(fired.PricePoints)} reached ({side} {symbol.FormatPrice(fired.TriggeredPrice.GetValueOrDefault())})";
                 // The journal gets the message without its leading "Alert: " prefix, which is
                 // seven characters long. The notice keeps the full text.
@@ -149,7 +261,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     // The menu's order entries carry side "buy" or "sell": each opens a
     // ticket of the prepared pending kind at the menu price.
-    [RelayCommand]
     private void OrderAtMenuPrice(string? side)
     {
         var tab = SelectedChart;

@@ -14,4 +14,7 @@ public sealed record ServerChoice(string Name, string Detail, ServerKind Kind,
 }
 
 /// <summary>One row of the second list: a choice the server offered.</summary>
-public sealed record AccessChoice(string Name, AccessPoint Point);
+public sealed record AccessChoice(string Name, AccessPoint? Point);
+
+/// <summary>The three ways in.</summary>
+public enum ServerKind { Sample, Listed, Manual }

@@ -9,15 +9,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 using Zalnolin.Terminal.App.Services;
-using Zalnolin.Terminal.App.Services.Fix44;
-using Zalnolin.Terminal.App.Services.Fix44.Messages;
-using Zalnolin.Terminal.App.Services.Fix44.Session;
 using Zalnolin.Terminal.Core.Protocol;
-using Zalnolin.Terminal.Core.Model;
-using Zalnolin.Terminal.Core.Domain.MarketData;
-using Zalnolin.Terminal.Core.Domain.Orders;
-using Zalnolin.Terminal.Core.Domain.Positions;
-using Zalnolin.Terminal.Core.Ui;
 
 using System;
 using System.Buffers;
@@ -25,7 +17,6 @@ using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Text.Json;
 using Avalonia.Threading;
-using Zalnolin.Terminal.App.Branding;
 
 namespace Zalnolin.Terminal.App.ViewModels
 {

@@ -8,42 +8,12 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Zalnolin.Terminal.App.Charts;
 using Zalnolin.Terminal.App.ViewModels;
-using Zalnolin.Terminal.App.Views.Charts;
-using Zalnolin.Terminal.App.Views.Dialogs;
 
 namespace Zalnolin.Terminal.App.Views;
 
 public partial class MainWindow : Window, ITradeDialogs
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        var vm = new MainViewModel(new ChartWindowService(this), this);
-        DataContext = vm;
-        PositionsDock.Bind(vm);
-        Loaded += async (_, _) =>
-        {
-            // Short pause after Loaded before spec loading starts; chart loading waits on it
-            // below.
-            await Task.Delay(350);
-            await Dispatcher.UIThread.InvokeAsync(() => _ = vm.LoadAllSpecAsync().ContinueWith(async _ =>
-            {
-                // ContinueWith runs on a pool thread, so the chart load is marshalled back to the
-                // UI thread. It runs even when LoadAllSpecAsync faults, since the antecedent task
-                // is ignored.
-                await Dispatcher.UIThread.InvokeAsync(() =>
-                {
-                    var active = vm.Symbols.OfType<SymbolItemViewModel>().FirstOrDefault(x => x.IsActive);
-                    // Falls back to "BTCUSD" when no symbol is active; does nothing when RootChart
-                    // is null. The load task is not awaited.
-                    _ = vm.RootChart?.LoadSymbolAsync(active?.Code ?? "BTCUSD");
-                });
-            }));
-        };
-    }
-
     // Title name + account number side by side.
     private Control BuildTitle()
     {
@@ -63,7 +33,7 @@ public partial class MainWindow : Window, ITradeDialogs
     {
         // The command binds to RemoveChartCommand on the window's view model, because the header's
         // own DataContext is the chart item; that item is passed as the parameter.
-        var close = new Button { Classes = { "tabClose" }, [!Button.CommandProperty] = new Avalonia.Data.Binding("DataContext.RemoveChartCommand") { RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } }, [!Button.CommandParameterProperty] = new Avalonia.Data.Binding(), Content = new Avalonia.Controls.Shapes.Path { Data = this.FindResource("IconClose") as Geometry, [!Avalonia.Controls.Shapes.Shape.StrokeProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("PxText3Brush"), StrokeThickness = 1.2, Width = 8, Height = 8, Stretch = Avalonia.Media.Stretch.Uniform } };
+        var close = new Button { Classes = { "tabClose" }, [!Button.CommandProperty] = new Avalonia.Data.Binding("DataContext.CloseChartCommand") { RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } }, [!Button.CommandParameterProperty] = new Avalonia.Data.Binding(), Content = new Avalonia.Controls.Shapes.Path { Data = this.FindResource("IconClose") as Geometry, [!Avalonia.Controls.Shapes.Shape.StrokeProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("PxText3Brush"), StrokeThickness = 1.2, Width = 8, Height = 8, Stretch = Avalonia.Media.Stretch.Uniform } };
         var tip = new Zalnolin.Terminal.App.Services.TExtension("Close chart").ProvideValue(null!);
         // TExtension may yield a binding or a plain value, so the tooltip is bound or set
         // accordingly.
@@ -77,7 +47,7 @@ public partial class MainWindow : Window, ITradeDialogs
             Spacing = 8,
             Children =
             {
-                new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Title"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
+                new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Header"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
                 close
             }
         };

@@ -27,7 +27,7 @@ public partial class MainWindow : Window, ITradeDialogs
         button.BindClass("current", new Binding("IsCurrent"), null!);
         // The command lives on the window's view model, not on the row's server item, so the
         // binding walks up to the enclosing Window and reads its DataContext.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.ConnectViaAccessServerCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.ConnectThroughCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
         });
@@ -80,7 +80,7 @@ public partial class MainWindow : Window, ITradeDialogs
 
         var detail = new TextBlock();
         Grid.SetColumn(detail, 2);
-        detail.Bind(TextBlock.TextProperty, new Binding("LatencyText"));
+        detail.Bind(TextBlock.TextProperty, new Binding("PingText"));
         detail.VerticalAlignment = VerticalAlignment.Center;
         detail.Classes.Add("num");
         detail.Classes.Add("muted");

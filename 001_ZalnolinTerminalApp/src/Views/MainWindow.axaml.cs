@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -44,6 +45,9 @@ public partial class MainWindow : Window, ITradeDialogs
     public MainWindow(MainViewModel vm, bool startTimer = true, bool fitToScreen = true)
     {
         InitializeComponent();
+        ChartTabs.ItemTemplate = new FuncDataTemplate<ChartTabViewModel>((_, _) => BuildChartTabClose());
+        ChartTiles.ItemTemplate = new FuncDataTemplate<ChartTabViewModel>((_, _) => BuildChartTile(null!));
+        AccessList.ItemTemplate = new FuncDataTemplate<AccessRow>((_, _) => BuildAccessServerRow());
         DataContext = vm;
         // The ViewModel resolves a chart tab to its live view's right edge
         // for the time axis.
@@ -195,11 +199,10 @@ public partial class MainWindow : Window, ITradeDialogs
             await Launcher.LaunchUriAsync(uri);
     }
 
-    // Opens the runtime data folder under LocalAppData.
+    // Opens the folder the stores write in, under LocalAppData.
     private async void OnOpenDataFolder(object? sender, RoutedEventArgs e)
     {
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "ValviNor");
+        var dir = WorkspaceStore.DefaultRoot;
         Directory.CreateDirectory(dir);
         await Launcher.LaunchDirectoryInfoAsync(new DirectoryInfo(dir));
     }

@@ -19,6 +19,7 @@ public partial class OrderWindow : Window
     public OrderWindow(OrderTicketViewModel vm)
     {
         InitializeComponent();
+        SymbolBox.ItemTemplate = SymbolItemTemplate;
         DataContext = vm;
         // Lets the view model close this window; the handler is never removed, so the model keeps
         // a reference to it.

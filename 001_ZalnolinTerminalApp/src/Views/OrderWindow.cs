@@ -8,7 +8,7 @@ namespace Zalnolin.Terminal.App.Views;
 
 public partial class OrderWindow : Window
 {
-    // Item layout: symbol in medium weight, market beside it in faint text.
+    // Item layout: symbol in medium weight, its description beside it in faint text.
     private static readonly FuncDataTemplate<object> SymbolItemTemplate = new((_, _) => new StackPanel
     {
         Orientation = Orientation.Horizontal,
@@ -17,14 +17,14 @@ public partial class OrderWindow : Window
         {
             new TextBlock
             {
-                // Bound by member name against object, so any item exposing Symbol and Market
+                // Bound by member name against object, so any item exposing Name and Description
                 // works; a missing property leaves the text empty rather than failing.
-                [!TextBlock.TextProperty] = new Binding("Symbol"),
+                [!TextBlock.TextProperty] = new Binding("Name"),
                 FontWeight = FontWeight.Medium,
             },
             new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("Market"),
+                [!TextBlock.TextProperty] = new Binding("Description"),
                 Classes = { "faint" },
             },
         },

@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -10,56 +12,12 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Zalnolin.Terminal.App.Services;
 using Zalnolin.Terminal.App.ViewModels;
-using Zalnolin.Terminal.Core.Models;
 
 namespace Zalnolin.Terminal.App.Views;
 
 // Positions panel: one row per open position, 13 columns, the last one holding the close button (X icon).
 public partial class ToolboxView : UserControl
 {
-    public ToolboxView() => InitializeComponent();
-    ToolboxViewModel? GetVm() => DataContext as ToolboxViewModel;
-
-    private void OnPositionDoubleTapped(object? sender, TappedEventArgs e)
-    {
-        // This only reacts when the sender is the row Border bound to an OpenPositionRow and a
-        // ToolboxViewModel is present. Otherwise the tap is left unhandled.
-        if (sender is not Border { DataContext: OpenPositionRow p } || GetVm() is not { } vm) return;
-        vm.RequestModifyPosition(p);
-        // Marking the tap handled stops an enclosing control from reacting to the same double-tap.
-        e.Handled = true;
-    }
-    private void OnClosePosition(object? sender, RoutedEventArgs e)
-    {
-        // Both the row's menu item and the X button land here. Each inherits the row's
-        // DataContext, so no selection is needed.
-        if ((sender as Control)?.DataContext is OpenPositionRow p) GetVm()?.RequestClosePosition(p);
-        e.Handled = true;   // Required — Button lives in a row that also has DoubleTapped.
-    }
-
-    // Right-click menu on a position row (Modify / Close) — works even on a currently non-selected row.
-    private void OnModifyPosition(object? sender, RoutedEventArgs e)
-    {
-        // Menu items inherit the row's DataContext, so this acts on the right-clicked row even
-        // when it isn't selected. The selected position is used only when the sender carries no
-        // row.
-        if (GetVm() is { } vm && ((sender as Control)?.DataContext as OpenPositionRow ?? vm.SelectedOpenPosition) is { } p)
-            vm.RequestModifyPosition(p);
-        e.Handled = true;
-    }
-
-    private void OnNewOrder(object? sender, RoutedEventArgs e)
-    {
-        GetVm()?.OpenNewOrderQuick();
-        e.Handled = true;
-    }
-
-    private void OnCloseAll(object? sender, RoutedEventArgs e)
-    {
-        GetVm()?.PositionsSubTab.RequestCloseAll();
-        e.Handled = true;
-    }
-
     // Row template of the positions list: context menu, 13-column grid, close button.
     private Border BuildPositionRow()
     {
@@ -100,10 +58,10 @@ public partial class ToolboxView : UserControl
         var symbol = Cell(0, "Symbol");
         symbol.FontWeight = FontWeight.Medium;
         grid.Children.Add(symbol);
-        grid.Children.Add(Cell(1, "Id", "muted"));
-        grid.Children.Add(Cell(2, "OpenTime", "muted"));
+        grid.Children.Add(Cell(1, "Ticket", "muted"));
+        grid.Children.Add(Cell(2, "Time", "muted"));
 
-        var side = Cell(3, "SideText");
+        var side = Cell(3, "Type");
         // IsBuy and !IsBuy are complementary, so exactly one of up/down is always set.
         side.BindClass("up", new Binding("IsBuy"), null!);
         side.BindClass("down", new Binding("!IsBuy"), null!);
@@ -111,17 +69,17 @@ public partial class ToolboxView : UserControl
 
         grid.Children.Add(Cell(4, "Volume", "num"));
         grid.Children.Add(Cell(5, "OpenPrice", "num"));
-        grid.Children.Add(Cell(6, "StopLoss", "num", "muted"));
-        grid.Children.Add(Cell(7, "TakeProfit", "num", "muted"));
-        grid.Children.Add(Cell(8, "CurrentPrice", "num"));
+        grid.Children.Add(Cell(6, "Sl", "num", "muted"));
+        grid.Children.Add(Cell(7, "Tp", "num", "muted"));
+        grid.Children.Add(Cell(8, "Price", "num"));
         grid.Children.Add(Cell(9, "Swap", "num", "muted"));
         grid.Children.Add(Cell(10, "Commission", "num", "muted"));
 
         var profit = Cell(11, "Profit", "num", "strong");
-        // These are two separate flags. When neither IsProfit nor IsLoss is true, the cell gets
+        // These are two separate flags. When neither ProfitUp nor ProfitDown is true, the cell gets
         // neither colour class.
-        profit.BindClass("up", new Binding("IsProfit"), null!);
-        profit.BindClass("down", new Binding("IsLoss"), null!);
+        profit.BindClass("up", new Binding("ProfitUp"), null!);
+        profit.BindClass("down", new Binding("ProfitDown"), null!);
         grid.Children.Add(profit);
 
         var closeButton = new Button { HorizontalAlignment = HorizontalAlignment.Right };
@@ -150,7 +108,7 @@ public partial class ToolboxView : UserControl
 
     private static TextBlock Cell(int column, string path, params string[] classes)
     {
-        // The path is resolved against the row's OpenPositionRow DataContext.
+        // The path is resolved against the row's DataContext.
         var text = new TextBlock { [!TextBlock.TextProperty] = new Binding(path) };
         Grid.SetColumn(text, column);
         text.Classes.AddRange(classes);

@@ -31,26 +31,26 @@ public partial class ToolboxView : UserControl
             return cell;
         }
 
-        AddCell(0, "TimeText", "muted");
+        AddCell(0, "Time", "muted");
         AddCell(1, "Ticket", "muted");
 
         var symbol = AddCell(2, "Symbol");
         symbol.FontWeight = FontWeight.Medium;
 
-        var type = AddCell(3, "TypeText");
+        var type = AddCell(3, "Type");
         type.BindClass("bold", new Binding("IsBalance"), null);
 
-        AddCell(4, "EntryText", "muted");
-        AddCell(5, "VolumeText", "num");
-        AddCell(6, "PriceText", "num");
-        AddCell(7, "CommissionText", "num", "muted");
-        AddCell(8, "SwapText", "num", "muted");
+        AddCell(4, "Entry", "muted");
+        AddCell(5, "Volume", "num");
+        AddCell(6, "Price", "num");
+        AddCell(7, "Commission", "num", "muted");
+        AddCell(8, "Swap", "num", "muted");
 
-        // Profit can carry both "up" and "down" if IsUp and IsDown are both true; neither applies
+        // Profit can carry both "up" and "down" if ProfitUp and ProfitDown are both true; neither applies
         // when both are false.
-        var profit = AddCell(9, "ProfitText", "num");
-        profit.BindClass("up", new Binding("IsUp"), null);
-        profit.BindClass("down", new Binding("IsDown"), null);
+        var profit = AddCell(9, "Profit", "num");
+        profit.BindClass("up", new Binding("ProfitUp"), null);
+        profit.BindClass("down", new Binding("ProfitDown"), null);
 
         var comment = AddCell(10, "Comment", "faint");
         comment.Margin = new Thickness(16, 0, 0, 0);

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -12,7 +13,13 @@ namespace Zalnolin.Terminal.App.Views;
 
 public partial class ToolboxView : UserControl
 {
-    public ToolboxView() { InitializeComponent(); }
+    public ToolboxView()
+    {
+        InitializeComponent();
+        PositionsList.ItemTemplate = new FuncDataTemplate<PositionRow>((_, _) => BuildPositionRow());
+        DealsList.ItemTemplate = new FuncDataTemplate<DealRow>((_, _) => BuildDealRow());
+        ClosedList.ItemTemplate = new FuncDataTemplate<ClosedPositionRow>((_, _) => BuildClosedPositionRow());
+    }
 
     /// <summary>
     /// Resolves through the window's DataContext, not this control's, so it is null until the view
@@ -47,16 +54,6 @@ public partial class ToolboxView : UserControl
         // Passing true writes a UTF-8 byte-order mark at the start of the file.
         await using var writer = new StreamWriter(stream, new UTF8Encoding(true));
         await writer.WriteAsync(history.ExportCsv());
-    }
-
-    private async void OnCopyJournal(object? sender, RoutedEventArgs e)
-    {
-        // Only rows marked Visible are copied, one per line with tab-separated fields. Null Box
-        // leaves lines null and nothing is copied.
-        var lines = Box?.Journal.Where(r => r.Visible)
-            .Select(r => $"{r.TimeText}\t{r.Source}\t{r.Level}\t{r.Message}");
-        if (lines is not null && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
-            await clipboard.SetTextAsync(string.Join(Environment.NewLine, lines));
     }
 
     private void OnCloseAllNet(object? sender, RoutedEventArgs e) => Main?.CloseAll();

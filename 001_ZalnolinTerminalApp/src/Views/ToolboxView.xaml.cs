@@ -11,6 +11,8 @@ public partial class ToolboxView : UserControl
     private static readonly FuncTemplate<Panel?> VirtualizingItemsPanel =
         new(() => new VirtualizingStackPanel());
 
+    public event Action<string>? ToolbarItemSelected;
+
     // 클릭 시 외부로 전달할 공통 이벤트 핸들러
     private void OnItemTapped(object? sender, TappedEventArgs e)
     {

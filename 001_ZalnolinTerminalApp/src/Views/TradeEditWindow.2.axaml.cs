@@ -4,4 +4,5 @@ namespace Zalnolin.Terminal.App.Views;
 
 public partial class TradeEditWindow : Window
 {
+    private void InitializeComponent() => InitializeComponent(null, this);
 }

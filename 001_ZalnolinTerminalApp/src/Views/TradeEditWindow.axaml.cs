@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
@@ -89,7 +90,7 @@ public partial class TradeEditWindow : Window
             return path;
         }
 
-        target.Bind(Window.TitleProperty, new Binding("WindowTitle"));
+        target.Bind(Window.TitleProperty, new Binding("Title"));
         target.Width = 680;
         target.SizeToContent = SizeToContent.Height;
         target.MinHeight = 360;
@@ -102,10 +103,10 @@ public partial class TradeEditWindow : Window
         {
             FontSize = 15,
             FontWeight = FontWeight.SemiBold,
-            [!TextBlock.TextProperty] = new Binding("Title"),
+            [!TextBlock.TextProperty] = new Binding("Heading"),
         };
-        headerTitle.BindClass("up", new Binding("IsUp"), null!);
-        headerTitle.BindClass("down", new Binding("!IsUp"), null!);
+        headerTitle.BindClass("up", new Binding("IsBuy"), null!);
+        headerTitle.BindClass("down", new Binding("!IsBuy"), null!);
 
         var profitCaption = Localized("Profit", "caption");
         profitCaption.HorizontalAlignment = HorizontalAlignment.Right;
@@ -117,8 +118,8 @@ public partial class TradeEditWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right,
             [!TextBlock.TextProperty] = new Binding("ProfitText"),
         };
-        profit.BindClass("up", new Binding("IsProfitUp"), null!);
-        profit.BindClass("down", new Binding("IsProfitDown"), null!);
+        profit.BindClass("up", new Binding("ProfitUp"), null!);
+        profit.BindClass("down", new Binding("ProfitDown"), null!);
 
         var header = new Border
         {
@@ -140,7 +141,7 @@ public partial class TradeEditWindow : Window
                             {
                                 Classes = { "faint" },
                                 FontSize = 11.5,
-                                [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                                [!TextBlock.TextProperty] = new Binding("SubHeading"),
                             },
                         },
                     },
@@ -162,8 +163,8 @@ public partial class TradeEditWindow : Window
         var expirationCombo = new ComboBox
         {
             Classes = { "input" },
-            [!ItemsControl.ItemsSourceProperty] = new Binding("ExpirationOptions"),
-            [!SelectingItemsControl.SelectedIndexProperty] = new Binding("ExpirationIndex"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("ExpiryChoices"),
+            [!SelectingItemsControl.SelectedIndexProperty] = new Binding("ExpiryIndex"),
         };
 
         var expirationBox = new TextBox
@@ -171,10 +172,10 @@ public partial class TradeEditWindow : Window
             Margin = new Thickness(0, 6, 0, 0),
             Watermark = "yyyy.mm.dd hh:mm (UTC)",
             Classes = { "input" },
-            [!TextBox.TextProperty] = new Binding("ExpirationText"),
-            [!Visual.IsVisibleProperty] = new Binding("IsCustomExpiration"),
+            [!TextBox.TextProperty] = new Binding("ExpiryText"),
+            [!Visual.IsVisibleProperty] = new Binding("IsExpirySpecified"),
         };
-        expirationBox.BindClass("invalid", IsSet("ExpirationError"), null!);
+        expirationBox.BindClass("invalid", IsSet("ExpiryError"), null!);
 
         var orderGrid = new Grid
         {
@@ -186,18 +187,18 @@ public partial class TradeEditWindow : Window
                 new StackPanel
                 {
                     [Grid.ColumnProperty] = 2,
-                    Children = { Localized("Expiry", "fieldLabel"), expirationCombo, expirationBox, FieldError("ExpirationError") },
+                    Children = { Localized("Expiry", "fieldLabel"), expirationCombo, expirationBox, FieldError("ExpiryError") },
                 },
             },
         };
 
         // Stop loss and take profit
-        var slBox = NumberBox("StopLossText", "SlError");
+        var slBox = NumberBox("SlText", "SlError");
         slBox.Name = "SlBox";
         Apply(slBox, TextBox.WatermarkProperty, T("none"));
         nameScope.Register("SlBox", slBox);
 
-        var tpBox = NumberBox("TakeProfitText", "TpError");
+        var tpBox = NumberBox("TpText", "TpError");
         tpBox.Name = "TpBox";
         Apply(tpBox, TextBox.WatermarkProperty, T("none"));
         nameScope.Register("TpBox", tpBox);
@@ -225,7 +226,7 @@ public partial class TradeEditWindow : Window
             Classes = { "secondary" },
             MinWidth = 120,
             [Grid.ColumnProperty] = 1,
-            [!Button.CommandProperty] = new Binding("SendModifyCommand"),
+            [!Button.CommandProperty] = new Binding("ModifyCommand"),
             [!InputElement.IsEnabledProperty] = new Binding("CanModify"),
         };
         Apply(modifyButton, ContentControl.ContentProperty, T("Modify"));
@@ -242,7 +243,7 @@ public partial class TradeEditWindow : Window
         var closeTitle = Localized("Close at market");
         closeTitle.FontWeight = FontWeight.SemiBold;
 
-        var closeVolumeBox = NumberBox("CloseVolumeText", "VolumeError");
+        var closeVolumeBox = NumberBox("CloseVolumeText", "CloseVolumeError");
         closeVolumeBox.Name = "CloseVolumeBox";
         nameScope.Register("CloseVolumeBox", closeVolumeBox);
 
@@ -255,7 +256,7 @@ public partial class TradeEditWindow : Window
             Height = 34,
             FontSize = 12.5,
             [Grid.ColumnProperty] = 1,
-            [!Button.CommandProperty] = new Binding("SendCloseCommand"),
+            [!Button.CommandProperty] = new Binding("ClosePositionCommand"),
             [!InputElement.IsEnabledProperty] = new Binding("CanClose"),
             [!ContentControl.ContentProperty] = new Binding("CloseButtonText"),
         };
@@ -283,7 +284,7 @@ public partial class TradeEditWindow : Window
                             closeButton,
                         },
                     },
-                    FieldError("VolumeError"),
+                    FieldError("CloseVolumeError"),
                     Localized("A smaller volume closes part of the position. It closes at the server’s price when the request arrives.", "note"),
                 },
             },
@@ -299,7 +300,7 @@ public partial class TradeEditWindow : Window
             Classes = { "danger" },
             MinWidth = 120,
             [Grid.ColumnProperty] = 1,
-            [!Button.CommandProperty] = new Binding("SendDeleteCommand"),
+            [!Button.CommandProperty] = new Binding("DeleteCommand"),
             [!InputElement.IsEnabledProperty] = new Binding("CanDelete"),
         };
         Apply(deleteButton, ContentControl.ContentProperty, T("Delete order"));
@@ -337,7 +338,7 @@ public partial class TradeEditWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 24, 0, 0),
             [Grid.RowProperty] = 3,
-            [!Button.CommandProperty] = new Binding("DismissCommand"),
+            [!Button.CommandProperty] = new Binding("CloseCommand"),
         };
         Apply(cancelButton, ContentControl.ContentProperty, T("Cancel"));
 
@@ -376,7 +377,7 @@ public partial class TradeEditWindow : Window
         {
             [Grid.ColumnSpanProperty] = 2,
             Opacity = 0.94,
-            [!Visual.IsVisibleProperty] = new Binding("IsSend"),
+            [!Visual.IsVisibleProperty] = new Binding("IsSending"),
             [!Border.BackgroundProperty] = new DynamicResourceExtension("PxSurfaceBrush"),
             Child = new StackPanel
             {
@@ -396,7 +397,7 @@ public partial class TradeEditWindow : Window
         {
             [Grid.RowProperty] = 1,
             ColumnDefinitions = new ColumnDefinitions("*,236"),
-            [!Visual.IsVisibleProperty] = new Binding("!HasResult"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsDone"),
             Children = { fields, sidePanel, sendingOverlay },
         };
 
@@ -433,7 +434,7 @@ public partial class TradeEditWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             TextWrapping = TextWrapping.Wrap,
             TextAlignment = TextAlignment.Center,
-            [!TextBlock.TextProperty] = new Binding("ResultDetail"),
+            [!TextBlock.TextProperty] = new Binding("ResultText"),
         };
 
         var okButton = new Button
@@ -443,7 +444,7 @@ public partial class TradeEditWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right,
             MinWidth = 110,
             Height = 34,
-            [!Button.CommandProperty] = new Binding("DismissCommand"),
+            [!Button.CommandProperty] = new Binding("CloseCommand"),
         };
         Apply(okButton, ContentControl.ContentProperty, T("OK"));
 
@@ -453,7 +454,7 @@ public partial class TradeEditWindow : Window
             RowDefinitions = new RowDefinitions("*,Auto"),
             Margin = new Thickness(22, 0, 22, 18),
             MinHeight = 260,
-            [!Visual.IsVisibleProperty] = new Binding("HasResult"),
+            [!Visual.IsVisibleProperty] = new Binding("IsDone"),
             Children =
             {
                 new StackPanel

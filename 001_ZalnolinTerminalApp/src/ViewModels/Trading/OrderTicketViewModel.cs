@@ -124,7 +124,7 @@ public sealed partial class OrderTicketViewModel : ObservableObject, ILiveQuoteT
         // step, then caps it at the symbol maximum. The cap comes last, so the maximum wins even
         // over the minimum.
         var v = Math.Max(s.MinVolume, 1000);
-        if (s.VolumeStep > 0) v = Volume.RoundToStep(v, s.VolumeStep, Rounding.Nearest);
+        if (s.VolumeStep > 0) v = Volume.RoundToStep(v, s.VolumeStep, Rounding.HalfUp);
         return Math.Min(v, s.MaxVolume);
     }
 
@@ -259,9 +259,9 @@ public sealed partial class OrderTicketViewModel : ObservableObject, ILiveQuoteT
             {
                 // Both directions refused: the problem is the stops, not the market.
                 if (SlError == null)
-                    SlError = buyStops.Concat(sellStops).FirstOrDefault(e => e.Field == TicketField.Sl)?.Message;
+                    SlError = buyStops.Concat(sellStops).FirstOrDefault(e => e.Field == TicketField.StopLoss)?.Message;
                 if (TpError == null)
-                    TpError = buyStops.Concat(sellStops).FirstOrDefault(e => e.Field == TicketField.Tp)?.Message;
+                    TpError = buyStops.Concat(sellStops).FirstOrDefault(e => e.Field == TicketField.TakeProfit)?.Message;
             }
             else
             {
@@ -296,7 +296,7 @@ public sealed partial class OrderTicketViewModel : ObservableObject, ILiveQuoteT
                 {
                     // ??= keeps the parse error or the first stop error already on the field, so a
                     // later issue doesn't hide it.
-                    if (issue.Field == TicketField.Sl) SlError ??= issue.Message;
+                    if (issue.Field == TicketField.StopLoss) SlError ??= issue.Message;
                     else TpError ??= issue.Message;
                 }
 
@@ -359,8 +359,8 @@ public sealed partial class OrderTicketViewModel : ObservableObject, ILiveQuoteT
             Symbol, kind, side, volume, price, sl, tp,
             Comment: string.IsNullOrWhiteSpace(Comment) ? null : Comment.Trim(),
             Expiry: kind == OrderKind.Market ? null : ExpiryMs(),
-            ExpectedPrice: expected,
-            Deviation: deviation);
+            ExpectedPricePoints: expected,
+            MaxDeviationPoints: deviation);
     }
 
     private async Task SendAsync(OrderTicket t)
@@ -401,7 +401,7 @@ public sealed partial class OrderTicketViewModel : ObservableObject, ILiveQuoteT
                 ResultDetail = $"Order #{o.Id} · " +
                     (o.Expiry is { } e ? "expires " + Fmt.Time(e) + " UTC" : "good till cancelled");
                 break;
-            case OrderOutcomeKind.Refused:
+            case OrderOutcomeKind.Rejected:
                 ResultTone = ResultTone.Refused;
                 ResultTitle = "Order not accepted";
                 ResultText = r.Message ?? "Refused by the server.";

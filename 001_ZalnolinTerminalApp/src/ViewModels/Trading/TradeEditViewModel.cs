@@ -222,9 +222,9 @@ public sealed partial class TradeEditViewModel : ObservableObject, ILiveQuoteTar
             {
                 // Le prix a retenir pour les niveaux protecteurs : le bid
                 // d'une position longue, l'ask d'une position courte.
-                long price = Side == OrderSide.Buy ? _quote.Bid : _quote.Ask;
+                long closeAt = Side == OrderSide.Buy ? _quote.Bid : _quote.Ask;
                 // Only the first error per field is kept, so each field shows one reason.
-                foreach (var e in TradeRules.CheckStops(Symbol, Side, price, sl, tp))
+                foreach (var e in TradeRules.CheckStops(Symbol, Side, closeAt, sl, tp))
                 {
                     if (e.Field == TicketField.StopLoss)
                     {
@@ -368,8 +368,8 @@ public sealed partial class TradeEditViewModel : ObservableObject, ILiveQuoteTar
         LastOutcome = outcome;
         (ResultTone, ResultTitle) = outcome.Kind switch
         {
-            TradeOutcomeKind.Executed => (ResultTone.Success, doneTitle),
-            TradeOutcomeKind.Rejected or TradeOutcomeKind.Invalid => (ResultTone.Refused, "Not accepted"),
+            TradeOutcomeKind.Done => (ResultTone.Success, doneTitle),
+            TradeOutcomeKind.Rejected or TradeOutcomeKind.Ignored => (ResultTone.Refused, "Not accepted"),
             _ => (ResultTone.Unknown, "No answer from the server"),
         };
         ResultText = outcome.Message;
