@@ -1,3 +1,4 @@
+using Zalnolin.Terminal.App.Services;
 using Zalnolin.Terminal.Core.Connection;
 using Zalnolin.Terminal.Core.History;
 using Zalnolin.Terminal.Core.Protocol;
@@ -113,18 +114,10 @@ public sealed class SessionTests : IAsyncLifetime
     }
 }
 
-/// <summary>The sample's wiring, as the App's SessionFactory.Sample does it.</summary>
+/// <summary>The sample session as the App wires it.</summary>
 internal static class Sample
 {
-    public static (TerminalSession, FakeTradingServer) Start()
-    {
-        var fake = new FakeTradingServer(null, new() { MoveProbability = 0.15 });
-        fake.SeedSamplePositions();
-        fake.SeedSampleHistory();
-        var client = new TerminalRestClient(new HttpClient(fake.Handler), FakeTradingServer.BaseUri,
-            retryBackoff: TimeSpan.FromSeconds(10));
-        return (new TerminalSession(client, fake.Connector), fake);
-    }
+    public static (TerminalSession, FakeTradingServer) Start() => SessionFactory.Sample();
 
     public static async Task Until(Func<bool> done, int ms = 5000)
     {
