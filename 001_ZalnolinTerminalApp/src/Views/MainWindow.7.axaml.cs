@@ -26,10 +26,11 @@ public partial class MainWindow : Window, ITradeDialogs
         button.Classes.Add("menuRow");
         button.BindClass("current", new Binding("IsCurrent"), null!);
         // The command lives on the window's view model, not on the row's server item, so the
-        // binding walks up to the enclosing Window and reads its DataContext.
+        // binding walks up to the enclosing Window and reads its DataContext. It walks the logical
+        // tree: the flyout's popup is a window of its own, whose visual tree ends short of it.
         button.Bind(Button.CommandProperty, new Binding("DataContext.ConnectThroughCommand")
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window), Tree = TreeType.Logical }
         });
         // An empty binding passes the row's own DataContext, the server item, as the parameter,
         // which tells the command which server to connect through.
