@@ -24,7 +24,7 @@ public partial class App : Avalonia.Application
     {
         // The last server list fetched, shown at once — the feed below can only ever
         // refresh it, so the first screen costs no network.
-        var cache = new ServerListCache();
+        var cache = new ServerListCache(WorkspaceStore.DefaultRoot);
         var loginVm = new ViewModels.LoginViewModel(cache.Load(), start);
 
         // Ask the same feed for a newer list than the cached one. A failed request
