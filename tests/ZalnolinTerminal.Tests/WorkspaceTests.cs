@@ -204,6 +204,8 @@ public sealed class WorkspaceTests
             // Numbers keep reading left to right inside the mirrored window.
             var version = next.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == next.ViewModel!.VersionText);
             Assert.Equal(FlowDirection.LeftToRight, version.FlowDirection);
+            // Charts are not mirrored: time still runs to the right.
+            Assert.Equal(FlowDirection.LeftToRight, next.GetVisualDescendants().OfType<Zalnolin.Terminal.App.Controls.ChartView>().First().FlowDirection);
             next.Close();
         }
         finally { Zalnolin.Terminal.App.App.UseLanguage("en"); }
@@ -249,6 +251,31 @@ public sealed class WorkspaceTests
         Press(window, Key.F1);
         Assert.Equal(MainViewModel.Shortcuts.Count, window.TradeWindows.OfType<ShortcutsWindow>().Single()
             .FindControl<ItemsControl>("List")!.ItemCount);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void TheStatusBarShowsTheVersionAndTheTooOldBannerAndAboutSaysUpdatesAreOff()
+    {
+        var folder = TestApp.TempFolder();
+        var (session, fake) = SessionFactory.Sample(null, new() { MinClientVersion = "99.0" });
+        Task.Run(() => session.LoginAsync(SessionFactory.SampleLogin, SessionFactory.SamplePassword)).GetAwaiter().GetResult();
+        session.StartStream();
+        var vm = Zalnolin.Terminal.App.App.CreateMain(new SessionHandle(session, true, "Tidegate-Sample", fake), null,
+            new ChartObjectStore(folder), new WorkspaceStore(folder));
+        vm.Updater = new VelopackUpdater(VelopackUpdater.FeedFromBuild()!);
+        var window = new MainWindow(vm, startTimer: false, fitToScreen: false);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var shown = window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        Assert.Contains(vm.VersionText, shown);
+        Assert.Contains(shown, t => t != null && t.StartsWith($"This terminal (version {vm.VersionText}) is older than the server accepts (99.0.0)."));
+
+        // This build has no update feed, so the check and About both say updates are off.
+        Choose(window, "_Help", "Check for updates");
+        Assert.StartsWith("Updates work in a copy installed", vm.Notice);
+        Choose(window, "_Help", "About");
+        Assert.EndsWith("updates off in this copy", vm.Notice);
         window.Close();
     }
 }

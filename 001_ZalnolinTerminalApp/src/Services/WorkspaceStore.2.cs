@@ -16,7 +16,7 @@ public sealed class WorkspaceStore(string? root = null)
 {
     public const int MaxCharts = 32, MaxIndicators = 16, MaxNameLength = 40;
     /// <summary>The terminal's data folder on this computer; every store writes under it.</summary>
-    public static string DefaultRoot { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TidegatePro");
+    public static string DefaultRoot { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TidegatePro");
     private readonly string _root = root ?? DefaultRoot;
 
     private string AccountDir(string key) => Path.Combine(_root, "workspaces", Safe(key));
