@@ -13,6 +13,7 @@ using Zalnolin.Terminal.App.ViewModels;
 using Zalnolin.Terminal.App.ViewModels.Trading;
 using Zalnolin.Terminal.App.Views;
 using Zalnolin.Terminal.Charts;
+using Zalnolin.Terminal.Core.Connection;
 using Zalnolin.Terminal.Core.Protocol;
 
 namespace Zalnolin.Terminal.Tests;
@@ -181,6 +182,7 @@ public sealed class WorkspaceTests
         Assert.Equal(ThemeVariant.Light, chart.ActualThemeVariant);
         Click(options, "OptSounds");
         Assert.False(vm.SoundsOn);
+        Assert.False(Menu(window, "_Help", "Broker website").IsVisible);   // the sample server gives no links
 
         // The language is stored for the next start; this run stays in English.
         options.FindControl<ComboBox>("OptLanguage")!.SelectedItem = vm.LanguageItems.Single(i => i.Code == "ar");
@@ -248,6 +250,10 @@ public sealed class WorkspaceTests
         Assert.Empty(model.Indicators);
         Assert.True(list.IsEmpty);
 
+        Press(window, Key.F11);
+        Assert.Equal(WindowState.FullScreen, window.WindowState);
+        Press(window, Key.F11);
+        Assert.Equal(WindowState.Normal, window.WindowState);
         Press(window, Key.F1);
         Assert.Equal(MainViewModel.Shortcuts.Count, window.TradeWindows.OfType<ShortcutsWindow>().Single()
             .FindControl<ItemsControl>("List")!.ItemCount);
@@ -261,7 +267,8 @@ public sealed class WorkspaceTests
         var (session, fake) = SessionFactory.Sample(null, new() { MinClientVersion = "99.0" });
         Task.Run(() => session.LoginAsync(SessionFactory.SampleLogin, SessionFactory.SamplePassword)).GetAwaiter().GetResult();
         session.StartStream();
-        var vm = Zalnolin.Terminal.App.App.CreateMain(new SessionHandle(session, true, "Tidegate-Sample", fake), null,
+        var server = new TradeServer("Tidegate-Sample", "", [], new Uri("https://broker.example/"), new Uri("https://portal.example/"));
+        var vm = Zalnolin.Terminal.App.App.CreateMain(new SessionHandle(session, true, "Tidegate-Sample", fake) { Server = server }, null,
             new ChartObjectStore(folder), new WorkspaceStore(folder));
         vm.Updater = new VelopackUpdater(VelopackUpdater.FeedFromBuild()!);
         var window = new MainWindow(vm, startTimer: false, fitToScreen: false);
@@ -270,6 +277,10 @@ public sealed class WorkspaceTests
         var shown = window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
         Assert.Contains(vm.VersionText, shown);
         Assert.Contains(shown, t => t != null && t.StartsWith($"This terminal (version {vm.VersionText}) is older than the server accepts (99.0.0)."));
+
+        // The broker's links are offered because this server gives them.
+        Assert.True(Menu(window, "_Help", "Broker website").IsVisible);
+        Assert.True(Menu(window, "_Help", "Client portal").IsVisible);
 
         // This build has no update feed, so the check and About both say updates are off.
         Choose(window, "_Help", "Check for updates");
