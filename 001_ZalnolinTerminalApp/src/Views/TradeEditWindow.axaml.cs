@@ -62,7 +62,7 @@ public partial class TradeEditWindow : Window
 
         StackPanel Quote(string captionKey, string path, string direction)
         {
-            var digits = new StackPanel { Orientation = Orientation.Horizontal };
+            var digits = new StackPanel { Orientation = Orientation.Horizontal, FlowDirection = FlowDirection.LeftToRight };
             foreach (var (part, className) in new[] { ("Head", "pxHead"), ("Big", "pxBig"), ("Tail", "pxTail") })
             {
                 digits.Children.Add(new TextBlock
