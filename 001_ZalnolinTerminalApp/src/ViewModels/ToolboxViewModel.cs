@@ -39,6 +39,9 @@ public sealed partial class ToolboxViewModel : ObservableObject
     [ObservableProperty]
     private string _netFilter = "";
 
+    [ObservableProperty]
+    private ExposureRow? _selectedExposure;
+
     [ObservableProperty] private string _netTotalTrades = "";
     [ObservableProperty] private string _netTotalProfit = "—";
     [ObservableProperty] private string _netTotalStatus = "";
@@ -231,7 +234,10 @@ public sealed partial class ToolboxViewModel : ObservableObject
                     p);
             })
             .ToList();
+        // Replacing a row clears the list's selection, so the same position is selected again.
+        var selected = SelectedPosition?.Ticket;
         Sync(Positions, positions);
+        SelectedPosition = Positions.FirstOrDefault(p => p.Ticket == selected);
 
         var orders = st.Orders
             .OrderBy(o => o.CreatedAt)
@@ -291,9 +297,12 @@ public sealed partial class ToolboxViewModel : ObservableObject
                     StatusOf(pr, unknown));
             })
             .ToList();
+        // As with positions, the selected symbol is selected again after its row is replaced.
+        var selectedNet = SelectedExposure?.Symbol;
         // Filtering always works from the full _exposureAll, so changing the filter never loses
         // rows. HasExposure follows the full set rather than the filtered one.
         Sync(Exposure, FilterNet());
+        SelectedExposure = Exposure.FirstOrDefault(r => r.Symbol == selectedNet);
         HasExposure = _exposureAll.Count > 0;
         // Агрегатная строка: сводка по ВСЕМ позициям, без зависимости от фильтра.
         var lon = st.Positions.Count(p => p.Side == "buy");

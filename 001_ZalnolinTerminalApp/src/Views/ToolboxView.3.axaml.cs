@@ -18,13 +18,10 @@ namespace Zalnolin.Terminal.App.Views;
 // Positions panel: one row per open position, 13 columns, the last one holding the close button (X icon).
 public partial class ToolboxView : UserControl
 {
-    // Row template of the positions list: context menu, 13-column grid, close button.
-    private Border BuildPositionRow()
+    // Context menu of the positions list. It sits on the list, not on a row: a row is replaced
+    // whenever its profit moves, and a menu on it would close with it. It acts on the selection.
+    private ContextMenu BuildPositionMenu()
     {
-        var row = new Border();
-        row.Classes.Add("row");
-        row.DoubleTapped += OnPositionDoubleTapped;
-
         var menu = new ContextMenu();
         var modify = new MenuItem();
         SetLocalized(modify, HeaderedSelectingItemsControl.HeaderProperty, "Modify or close…");
@@ -47,12 +44,20 @@ public partial class ToolboxView : UserControl
         SetLocalized(closeAll, HeaderedSelectingItemsControl.HeaderProperty, "Close all positions…");
         closeAll.Click += OnCloseAll;
         menu.Items.Add(closeAll);
-        row.ContextMenu = menu;
+        return menu;
+    }
+
+    // Row template of the positions list: 13-column grid, close button.
+    private Border BuildPositionRow()
+    {
+        var row = new Border();
+        row.Classes.Add("row");
+        row.DoubleTapped += OnPositionDoubleTapped;
 
         // There are 13 widths, and the column indices passed to Cell below must match them. Profit
         // (11) is the only star column and takes the leftover width. Column 12 is 34 px, sized for
         // the close button.
-        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("96,84,150,60,70,92,92,92,92,90,74,*,34") };
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("96,64,130,50,60,84,84,84,84,70,74,*,34") };
         grid.Classes.Add("pos");
 
         var symbol = Cell(0, "Symbol");
@@ -82,7 +87,8 @@ public partial class ToolboxView : UserControl
         profit.BindClass("down", new Binding("ProfitDown"), null!);
         grid.Children.Add(profit);
 
-        var closeButton = new Button { HorizontalAlignment = HorizontalAlignment.Right };
+        // It acts on press: the row may be replaced before the button is released.
+        var closeButton = new Button { HorizontalAlignment = HorizontalAlignment.Right, ClickMode = ClickMode.Press };
         Grid.SetColumn(closeButton, 12);
         closeButton.Classes.Add("rowClose");
         closeButton.Click += OnClosePosition;

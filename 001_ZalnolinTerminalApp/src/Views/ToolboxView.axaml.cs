@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
@@ -17,6 +18,9 @@ public partial class ToolboxView : UserControl
     {
         InitializeComponent();
         PositionsList.ItemTemplate = new FuncDataTemplate<PositionRow>((_, _) => BuildPositionRow());
+        PositionsList.ContextMenu = BuildPositionMenu();
+        PositionsList.AddHandler(ContextRequestedEvent, OnListContextRequested, RoutingStrategies.Tunnel);
+        ExposureList.AddHandler(ContextRequestedEvent, OnListContextRequested, RoutingStrategies.Tunnel);
         DealsList.ItemTemplate = new FuncDataTemplate<DealRow>((_, _) => BuildDealRow());
         ClosedList.ItemTemplate = new FuncDataTemplate<ClosedPositionRow>((_, _) => BuildClosedPositionRow());
     }
@@ -59,13 +63,26 @@ public partial class ToolboxView : UserControl
     private void OnCloseAllNet(object? sender, RoutedEventArgs e) => Main?.CloseAll();
     private void OnCloseSymbol(object? sender, RoutedEventArgs e)
     {
-        if (RowOf<ExposureRow>(sender) is { } row) Main?.CloseSymbol(row);
+        if ((RowOf<ExposureRow>(sender) ?? Box?.SelectedExposure) is { } row) Main?.CloseSymbol(row);
     }
     /// <summary>
     /// Rows come from the sender's DataContext, so one handler serves every row template; a wrong
-    /// row type yields null and the action is skipped.
+    /// row type yields null and the action is skipped, or falls to the selected row.
     /// </summary>
     private static T? RowOf<T>(object? sender) where T : class => (sender as Control)?.DataContext as T;
+
+    /// <summary>
+    /// Opens a list's menu at the pointer but placed on the list itself: opened by itself it would be
+    /// placed on the row under the pointer, and close when that row is replaced as its profit moves.
+    /// </summary>
+    private static void OnListContextRequested(object? sender, ContextRequestedEventArgs e)
+    {
+        if (sender is not Control { ContextMenu: { } menu } list || !e.TryGetPosition(list, out var at)) return;
+        menu.Placement = PlacementMode.BottomEdgeAlignedLeft;
+        menu.PlacementRect = new Rect(at, new Size(1, 1));
+        menu.Open(list);
+        e.Handled = true;
+    }
 
     private void OnPositionDoubleTapped(object? sender, TappedEventArgs e)
     {
@@ -79,12 +96,13 @@ public partial class ToolboxView : UserControl
 
     private void OnModifyPosition(object? sender, RoutedEventArgs e)
     {
-        if (RowOf<PositionRow>(sender) is { } row) Main?.EditPosition(row);
+        // From the list's menu there is no row: the selected position is edited.
+        Main?.EditPosition(RowOf<PositionRow>(sender));
     }
 
     private void OnClosePosition(object? sender, RoutedEventArgs e)
     {
-        if (RowOf<PositionRow>(sender) is { } row) Main?.ClosePositionQuick(row);
+        Main?.ClosePositionQuick(RowOf<PositionRow>(sender));
     }
 
     private void OnModifyOrder(object? sender, RoutedEventArgs e)
@@ -101,7 +119,7 @@ public partial class ToolboxView : UserControl
     {
         // With no position or order row, or a symbol missing from the catalog, the new-order
         // dialog opens with null.
-        var symbol = RowOf<PositionRow>(sender)?.Symbol ?? RowOf<OrderRow>(sender)?.Symbol;
+        var symbol = RowOf<PositionRow>(sender)?.Symbol ?? RowOf<OrderRow>(sender)?.Symbol ?? Box?.SelectedPosition?.Symbol;
         if (Main is { } main)
             main.OpenNewOrder(symbol is not null && main.Session.Catalog.TryGet(symbol, out var info)
                 ? info : null);
