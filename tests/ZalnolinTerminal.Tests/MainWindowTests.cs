@@ -12,7 +12,7 @@ public sealed class MainWindowTests
         var vm = window.ViewModel!;
         Assert.Equal(["EURUSD", "XAUUSD"], vm.Charts.Select(c => c.Symbol.Name));
         TestApp.Until(window, () => vm.Charts.All(c => c.Model.Series is { Count: > 0 })
-                                    && vm.MarketWatch.VisibleRows.All(r => r.BidText.Length > 0)
+                                    && vm.MarketWatch.VisibleRows.All(r => r.BidText != "—")
                                     && vm.Toolbox.Positions.Count == 4);
         Assert.Equal("Trade (5)", vm.Toolbox.TradeTabHeader);
         Assert.StartsWith("800017", vm.WindowTitle);
