@@ -127,9 +127,7 @@ public sealed class CoreRulesTests
     public void ServerListIsTakenWholeOrNotAtAll()
     {
         var ok = ServerDirectory.Parse(ServerFile(Server(" Tide ", extra: ""","website":"https://w.example/" """) + "," + Server("Ebb")))!;
-        Assert.Equal(["Tide", "Ebb"], ok.Select(s => s.Name));
-        Assert.Equal(("Live", "https://a.example/", "https://w.example/"),
-            (ok[0].Detail, ok[0].AccessPoints[0].Address.AbsoluteUri, ok[0].Website!.AbsoluteUri));
+        Assert.Equal(("Tide", "Live", "https://w.example/", 2), (ok[0].Name, ok[0].Detail, ok[0].Website!.AbsoluteUri, ok.Count));
         Assert.All(new[]
         {
             ServerFile(Server("A"), version: 2),

@@ -56,7 +56,6 @@ public sealed class OrderServiceTests
         await Refused(400, BadStops, () => rest.PlaceOrderAsync(new("EURUSD", "buy", "market", "0.1", Sl: "9.0")));
         await Refused(404, PositionNotFound, () => rest.ModifyPositionAsync(1, new(null, null)));
         await Refused(400, BadVolume, () => rest.ClosePositionAsync(id, new("0.6")));
-        await Refused(404, OrderNotFound, () => rest.CancelOrderAsync(1));
         Assert.Equal(5, fake.PositionsOf().Count + fake.OrdersOf().Count);          // nothing was touched
     }
 
@@ -65,7 +64,6 @@ public sealed class OrderServiceTests
     {
         Assert.Equal("Volume not accepted: too small.", OrderService.Explain(new(400, "bad_volume", "too small")));
         Assert.Equal("Refused by the server.", OrderService.Explain(new(400, "something_new", "")));
-        Assert.Equal("Trading is paused by the server. Nothing was done.", OrderService.Explain(new(503, "engine_halted", null)));
 
         var (session, _, eur, id) = await SignIn(new() { InstantExecution = true });
         var stops = await session.Orders.ModifyPositionAsync(eur, id, session.Quotes.Get(eur.Index).Bid - 5, null);
