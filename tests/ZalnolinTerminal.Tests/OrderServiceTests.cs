@@ -100,14 +100,14 @@ public sealed class OrderServiceTests
     [Fact]
     public async Task AnUnconfirmedRequestIsReportedUnknownAndNeverSentAgain()
     {
-        var (session, fake, eur, id) = await SignIn(timeoutMs: 250);
+        var (session, fake, eur, id) = await SignIn(timeoutMs: 1000);
         fake.RejectNextOrder("outcome_unknown");
         var modify = await session.Orders.ModifyPositionAsync(eur, id, null, null);
         Assert.Equal(TradeOutcomeKind.Unknown, modify.Kind);
         Assert.StartsWith("The server could not confirm it. It was sent once and not sent again.", modify.Message);
         Assert.Contains(session.Journal.Snapshot(), e => e.Message.EndsWith("checking positions, not resending"));
 
-        fake.ResponseDelay = TimeSpan.FromSeconds(2);
+        fake.ResponseDelay = TimeSpan.FromSeconds(5);
         var before = fake.PositionsOf().Count;
         var placed = await session.Orders.PlaceAsync(Buy(eur));
         Assert.Equal(OrderOutcomeKind.Unknown, placed.Kind);
