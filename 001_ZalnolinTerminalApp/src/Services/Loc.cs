@@ -52,7 +52,5 @@ public static class Loc
 /// <summary><c>{svc:T 'English text'}</c>: the text in the UI language.</summary>
 public sealed class TExtension(string key) : MarkupExtension
 {
-    public string Key { get; } = key;
-
-    public override object ProvideValue(IServiceProvider? serviceProvider) => Loc.T(Key);
+    public override object ProvideValue(IServiceProvider? serviceProvider) => Loc.T(key);
 }

@@ -23,8 +23,6 @@ public sealed class TerminalRestClient(HttpClient http, Uri baseUri, TimeSpan? r
     /// <summary>The session token sent as Bearer; null before sign-in.</summary>
     public string? Token { get; set; }
 
-    public Uri BaseUri { get; } = baseUri;
-
     public Task<MetaDto> GetMetaAsync(CancellationToken ct = default) => GetAsync<MetaDto>("v1/meta", ct);
 
     public Task<LoginResponse> LoginAsync(LoginRequest request, CancellationToken ct = default)
@@ -102,7 +100,7 @@ public sealed class TerminalRestClient(HttpClient http, Uri baseUri, TimeSpan? r
 
     private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken ct)
     {
-        using var request = new HttpRequestMessage(method, new Uri(BaseUri, path));
+        using var request = new HttpRequestMessage(method, new Uri(baseUri, path));
         if (Token is { } token) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         if (body is not null)
             request.Content = new StringContent(JsonSerializer.Serialize(body, body.GetType(), ProtocolJson.Options),

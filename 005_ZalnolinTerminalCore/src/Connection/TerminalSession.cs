@@ -27,8 +27,6 @@ public sealed class TerminalSession(TerminalRestClient client, IStreamConnector 
     /// <summary>Null until <see cref="StartStream"/>.</summary>
     public StreamClient? Stream { get; private set; }
 
-    public MetaDto? Meta { get; private set; }
-
     /// <summary>Bid points of each symbol's daily open, by catalog index; 0 = unknown.</summary>
     public long[] DailyOpen { get; private set; } = [];
 
@@ -36,7 +34,7 @@ public sealed class TerminalSession(TerminalRestClient client, IStreamConnector 
     /// comes from the sign-in answer.</summary>
     public async Task LoginAsync(string login, string password, CancellationToken ct = default)
     {
-        Meta = await Rest.GetMetaAsync(ct).ConfigureAwait(false);
+        var meta = await Rest.GetMetaAsync(ct).ConfigureAwait(false);
         var reply = await Rest.LoginAsync(new LoginRequest(login, password), ct).ConfigureAwait(false);
         Rest.Token = reply.Token;
         _login = login;
@@ -56,7 +54,7 @@ public sealed class TerminalSession(TerminalRestClient client, IStreamConnector 
         Quotes.ReplaceAll(slots.ToArray());
 
         Account.Replace(new AccountStateDto(reply.Account, reply.Positions, reply.Orders), Now());
-        Orders.Blocked = ClientVersion.TooOld(Meta.MinClientVersion, ClientVersion.Current);
+        Orders.Blocked = ClientVersion.TooOld(meta.MinClientVersion, ClientVersion.Current);
         Journal.Add(Now(), JournalLevel.Info, "session", $"signed in as {login} ({reply.Mode})");
     }
 
