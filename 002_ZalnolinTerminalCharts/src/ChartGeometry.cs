@@ -16,7 +16,7 @@ public sealed record TradeLineDrag(TradeLine Line, double Price, bool Sending);
 
 /// <summary>
 /// Pixel ⇄ (time, price) geometry shared by the renderer, the pointer and live-drawing
-/// gestures. Time is continuous: it maps to a fractional <c>ChartGeometry.IndexOfTime</c> index
+/// gestures. Time is continuous: it maps to a fractional <c>ChartModel.IndexOfTime</c> index
 /// through whichever bar series is showing, so a stored point resolves to the pixel through
 /// the active series and a dropped pixel resolves back to a point on it.
 /// </summary>
@@ -26,7 +26,7 @@ public static class ChartGeometry
     public const float HitTolerance = 6f;
 
     /// <summary>Fractional index of a timestamp through the shown series (canonical edge rule,
-    /// <see cref="ChartGeometry.IndexOfTime"/>).</summary>
+    /// <see cref="ChartModel.IndexOfTime"/>).</summary>
     public static double IndexOfTime(ChartSeries s, long t)
     {
         var bars = s.Bars; int n = bars.Count;
@@ -185,14 +185,14 @@ public static class ChartGeometry
 
     /// <summary>The draggable one-Chart-Line under the pointer, or null — a non-draggable line
     /// never grabs; the nearest draggable one (5 px tolerance) does.</summary>
-    public static TradeLine? HitTradeLine(ChartModel m, ChartRenderer.ChartLayout l, float x, float y)
+    public static TradeLine HitTradeLine(ChartModel m, ChartRenderer.ChartLayout l, float x, float y)
     {
         // Unlike objects, trade lines can be grabbed up to the full layout width, beyond the
         // plot's right edge.
         if (x > l.Width || y > l.Main.Bottom + 4) return null;
         // Starting bestDist at 5 sets the grab tolerance; <= lets a later line at an equal
         // distance take over.
-        TradeLine? best = null; float bestDist = 5f;
+        TradeLine best = null; float bestDist = 5f;
         foreach (var line in m.TradeLines)
         {
             if (!line.Draggable) continue;

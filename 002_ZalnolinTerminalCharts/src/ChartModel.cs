@@ -256,7 +256,7 @@ public sealed class ChartModel
         (float)(plotRight - ((_series?.Count ?? 0) - i + _rightOffset - 0.5) * _spacing);
 
     // Continuous x for line/overlay geometry off an anchor time (neighbours interpolated — see
-    // ChartGeometry.IndexOfTime).
+    // Series.PositionOf).
     public float XAt(double index, float plotRight) =>
         (float)(plotRight - ((_series?.Count ?? 0) - index + _rightOffset - 0.5) * _spacing);
 

@@ -7,7 +7,7 @@ namespace Zalnolin.Terminal.Charts;
 /// <summary>
 /// Time and Price are data coordinates, so a handle survives any viewport change.
 /// </summary>
-public readonly record struct ChartPoint(long Time, double Price); // handle in absolute data space: unix milliseconds × price
+public readonly record struct ChartPoint(long Time, double Price); // handle in absolute data space: unix seconds × price
 
 /// <summary>One drawn object. Anchors are a time+price — pixels are only drawn state, so panning/zooming/price changes can NEVER rebase them (#1074 acceptance).</summary>
 public sealed record ChartObject(long Id, ObjectKind Kind, ChartPoint A, ChartPoint B, ChartPoint C, int ColorIndex, string Text = "")

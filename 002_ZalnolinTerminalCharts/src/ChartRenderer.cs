@@ -20,7 +20,7 @@ public sealed class ChartRenderer : System.IDisposable
     private ChartTheme? _outputsTheme;
     private SKPicture? _cache;
     private CacheKey _cacheKey;
-    public ChartLayout? LastLayout { get; private set; }
+    public ChartLayout LastLayout { get; private set; }
 
     private static readonly long[] TimeSteps =
     {

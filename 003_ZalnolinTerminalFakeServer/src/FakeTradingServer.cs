@@ -428,7 +428,7 @@ public sealed class FakeTradingServer : IAsyncDisposable
                         var s = Market.IndexOf(o.Symbol);
                         var request = ProtocolJson.Deserialize<ModifyOrderRequest>(rawO);
                         var digits = Market.Symbols[s].Digits;
-                        var price = request.Price is null ? o.Price : ParsePrice(request.Price, digits);
+                        var price = ParsePrice(request.Price, digits);
                         var sl = Level(request.Sl, digits);
                         var tp = Level(request.Tp, digits);
                         CheckPendingPrice(s, o.Type, price);

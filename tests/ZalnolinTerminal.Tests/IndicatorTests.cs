@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Zalnolin.Terminal.Tests;
 
-/// <summary>Each indicator against values worked out by hand (spec: shared/notes/indicators.md §4).</summary>
+/// <summary>Each indicator against values worked out by hand.</summary>
 public sealed class IndicatorTests
 {
     private const double N = double.NaN;

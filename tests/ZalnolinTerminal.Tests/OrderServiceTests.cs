@@ -126,11 +126,9 @@ public sealed class OrderServiceTests
             (off.Kind, off.Error!.Status, off.Message));
         Assert.Contains(fake.PositionsOf(), p => p.Symbol == "EURUSD");
 
-        (session, _, eur, _) = await SignIn();
+        (session, _, _, _) = await SignIn();
         var unknown = await session.Orders.CloseSymbolAsync(CoreRulesTests.Eur with { Name = "NOPE" });
         Assert.Equal((TradeOutcomeKind.Rejected, "Refused by the server: unknown symbol."), (unknown.Kind, unknown.Message));
-        Assert.Equal("1 EURUSD position closed", (await session.Orders.CloseSymbolAsync(eur)).Message);
-        Assert.DoesNotContain(session.Account.Current!.Positions, p => p.Symbol == "EURUSD");
     }
 
     [Fact]

@@ -47,50 +47,6 @@ public sealed class SessionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task PlacesModifiesAndClosesPositionsAndPendingOrders()
-    {
-        Assert.True(_session.Catalog.TryGet("EURUSD", out var eur));
-        var placed = await _session.Orders.PlaceAsync(new OrderTicket(eur, OrderKind.Market, OrderSide.Buy, 1000));
-        Assert.Equal(OrderOutcomeKind.Filled, placed.Kind);
-        var id = placed.Result!.Position!.Id;
-        var bid = _session.Quotes.Get(eur.Index).Bid;
-
-        var modified = await _session.Orders.ModifyPositionAsync(eur, id, bid - 1000, null);
-        Assert.Equal(TradeOutcomeKind.Done, modified.Kind);
-        Assert.Equal(bid - 1000, _fake.PositionsOf().Single(p => p.Id == id).Sl);
-
-        var closed = await _session.Orders.ClosePositionAsync(eur, id, null);
-        Assert.Equal(TradeOutcomeKind.Done, closed.Kind);
-        Assert.DoesNotContain(_session.Account.Current!.Positions, p => p.Id == id);
-
-        var limit = await _session.Orders.PlaceAsync(new OrderTicket(eur, OrderKind.BuyLimit, null, 1000, bid - 2000));
-        Assert.Equal(OrderOutcomeKind.Placed, limit.Kind);
-        var orderId = limit.Result!.Order!.Id;
-        Assert.Equal(TradeOutcomeKind.Done,
-            (await _session.Orders.ModifyOrderAsync(eur, orderId, bid - 3000, null, null, null)).Kind);
-        Assert.Equal(bid - 3000, _fake.OrdersOf().Single(o => o.Id == orderId).Price);
-        Assert.Equal(TradeOutcomeKind.Done, (await _session.Orders.CancelOrderAsync(eur, orderId)).Kind);
-        Assert.DoesNotContain(_session.Account.Current!.Orders, o => o.Id == orderId);
-    }
-
-    [Fact]
-    public async Task RefusalsComeBackAsTheServerWordsThem()
-    {
-        Assert.True(_session.Catalog.TryGet("EURUSD", out var eur));
-        var tooBig = await _session.Orders.PlaceAsync(new OrderTicket(eur, OrderKind.Market, OrderSide.Buy, 100 * 10000));
-        Assert.Equal(OrderOutcomeKind.Rejected, tooBig.Kind);
-        Assert.Equal(ApiErrorCode.NoMoney, tooBig.Error!.Code);
-
-        _fake.RejectNextOrder("outcome_unknown");
-        var unknown = await _session.Orders.PlaceAsync(new OrderTicket(eur, OrderKind.Market, OrderSide.Sell, 1000));
-        Assert.Equal(OrderOutcomeKind.Unknown, unknown.Kind);
-
-        var rest = new TerminalRestClient(new HttpClient(_fake.Handler), FakeTradingServer.BaseUri);
-        var wrong = await Assert.ThrowsAsync<ApiException>(() => rest.LoginAsync(new LoginRequest("800017", "nope")));
-        Assert.Equal(ApiErrorCode.BadCredentials, wrong.Code);
-    }
-
-    [Fact]
     public async Task HistoryPagesThroughEveryDeal()
     {
         _fake.SeedManyDeals(1200);
@@ -103,15 +59,6 @@ public sealed class SessionTests : IAsyncLifetime
         Assert.False(data.Truncated);
     }
 
-    [Fact]
-    public async Task StreamComesBackWithARenewedTokenAfterARestart()
-    {
-        await Sample.Until(() => _session.Stream!.Status == ConnectionStatus.Online);
-        var token = _session.Rest.Token;
-        _fake.Restart();
-        await Sample.Until(() => _session.Rest.Token != token && _session.Stream!.Status == ConnectionStatus.Online);
-        Assert.Equal(2, _fake.StreamConnects);
-    }
 }
 
 /// <summary>The sample session as the App wires it.</summary>

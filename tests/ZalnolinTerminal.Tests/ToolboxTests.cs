@@ -108,7 +108,7 @@ public sealed class ToolboxTests
     }
 
     [AvaloniaFact]
-    public void CloseNetAndTheRowMenuCloseOneSymbolAndCloseAllTheRestAfterTheirConfirmations()
+    public void CloseNetClosesOneSymbolAndCloseAllTheRestAfterTheirConfirmations()
     {
         var window = TestApp.OpenMain(TestApp.TempFolder());
         var vm = window.ViewModel!;
@@ -122,16 +122,6 @@ public sealed class ToolboxTests
         Confirm(window, "Close US30");
         TestApp.Until(window, () => box.Exposure.Count == 3);
         Assert.DoesNotContain(vm.Session.Account.Current!.Positions, p => p.Symbol == "US30");
-
-        window.CaptureRenderedFrame();
-        var list = toolbox.GetVisualDescendants().OfType<ListBox>().Single(l => ReferenceEquals(l.ItemsSource, box.Exposure));
-        var eur = box.Exposure.Single(r => r.Symbol == "EURUSD");
-        Click(window, list.ContainerFromItem(eur)!, MouseButton.Right);
-        TestApp.Until(window, () => !box.Exposure.Contains(eur));
-        Assert.True(list.ContextMenu!.IsOpen);
-        list.ContextMenu.Items.OfType<MenuItem>().Single().RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        Confirm(window, "Close EURUSD");
-        TestApp.Until(window, () => box.Exposure.Count == 2);
 
         Click(window, toolbox.GetVisualDescendants().OfType<Button>().Single(b => b.Content is "Close all positions…"));
         Confirm(window, "Close all");

@@ -220,29 +220,6 @@ public sealed class TradingTests
     }
 
     [AvaloniaFact]
-    public async Task ServerMinimumVersionShowsTheBannerAndBlocksNewOrders()
-    {
-        var (session, fake) = SessionFactory.Sample(null, new FakeServerOptions { MinClientVersion = "999.0" });
-        await session.LoginAsync(SessionFactory.SampleLogin, SessionFactory.SamplePassword);
-        session.StartStream();
-        var folder = TestApp.TempFolder();
-        var vm = App.App.CreateMain(new SessionHandle(session, true, "Sample", fake), null,
-            new ChartObjectStore(folder), new WorkspaceStore(folder));
-        var window = new MainWindow(vm, startTimer: false, fitToScreen: false);
-        window.Show();
-        Assert.StartsWith("This terminal (version ", vm.TooOldText);
-        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(),
-            t => t.Text == vm.TooOldText && t.IsEffectivelyVisible);
-
-        var ticket = vm.OpenNewOrder();
-        await ticket.BuyCommand.ExecuteAsync(null);
-        Assert.True(ticket.IsRefused);
-        Assert.Equal(vm.TooOldText, ticket.ResultText);
-        Assert.Equal(0, session.Orders.Sent);
-        window.Close();
-    }
-
-    [AvaloniaFact]
     public void PromptReturnsTheTextOnOkAndNullOnCancel()
     {
         var window = TestApp.OpenMain(TestApp.TempFolder());

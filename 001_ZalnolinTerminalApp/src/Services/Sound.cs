@@ -2,13 +2,13 @@ using System.Runtime.InteropServices;
 
 namespace Zalnolin.Terminal.App.Services;
 
+public enum SoundKind { Done, Refused, Unknown, Alert }
+
 /// <summary>
 /// The terminal announces order outcomes and alerts with short tones. The player
 /// is an interface so everything that should not make sound in tests can have a
 /// silent one.
 /// </summary>
-public enum SoundKind { Done, Refused, Unknown, Alert }
-
 public interface ISoundPlayer
 {
     void Play(SoundKind kind);

@@ -31,7 +31,7 @@ public partial class MainWindow : Window, ITradeDialogs
     // Per-chart tab header with its close control.
     private Control BuildChartTabClose()
     {
-        // The command binds to RemoveChartCommand on the window's view model, because the header's
+        // The command binds to CloseChartCommand on the window's view model, because the header's
         // own DataContext is the chart item; that item is passed as the parameter.
         var close = new Button { Classes = { "tabClose" }, [!Button.CommandProperty] = new Avalonia.Data.Binding("DataContext.CloseChartCommand") { RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } }, [!Button.CommandParameterProperty] = new Avalonia.Data.Binding(), Content = new Avalonia.Controls.Shapes.Path { Data = this.FindResource("IconClose") as Geometry, [!Avalonia.Controls.Shapes.Shape.StrokeProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("PxText3Brush"), StrokeThickness = 1.2, Width = 8, Height = 8, Stretch = Avalonia.Media.Stretch.Uniform } };
         var tip = new Zalnolin.Terminal.App.Services.TExtension("Close chart").ProvideValue(null!);

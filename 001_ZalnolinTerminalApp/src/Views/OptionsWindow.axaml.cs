@@ -16,7 +16,7 @@ public partial class OptionsWindow : Window
         // The dialog only acts when it shares the main screen's MainViewModel; any other
         // DataContext leaves the selection unhandled.
         if (DataContext is not MainViewModel vm) return;
-        // SelectedItem is bound one-way from SelectedLanguageItem, so changes pushed in from the
+        // SelectedItem is bound one-way from ChosenLanguageItem, so changes pushed in from the
         // view model also raise this event; comparing against ChosenLanguage skips those echoes.
         if (sender is ComboBox combo && combo.SelectedItem is LanguageItem item
             && item.Code != vm.ChosenLanguage)

@@ -4,7 +4,7 @@ namespace Zalnolin.Terminal.Core.Protocol;
 
 // Trade request (OpenOrder etc.). Decimals are serialized as invariant base-10 strings.
 public sealed record OrderRequest(
-    string Symbol, string? Side, string Type, string Lots,
+    string Symbol, string Side, string Type, string Lots,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Price = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Sl = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Tp = null,
@@ -15,7 +15,7 @@ public sealed record OrderRequest(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? ClientOrderId = null);
 
 // Per-call result of the domain trading operations.
-public sealed record OrderResultDto(PositionDto? Position, AccountSnapshotDto? Account, PendingOrderDto? Order);
+public sealed record OrderResultDto(PositionDto Position, AccountSnapshotDto Account, PendingOrderDto Order);
 /// <summary>
 /// Result of closing a position: the deal produced and the account snapshot after it.
 /// </summary>

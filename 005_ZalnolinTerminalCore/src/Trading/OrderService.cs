@@ -215,7 +215,7 @@ public sealed class OrderService
         catch (ApiException e) when (e.Code == ApiErrorCode.OutcomeUnknown)
         {
             OrderOutcome u = await UnknownAsync(id, what, "the server could not confirm it", ct).ConfigureAwait(false);
-            return new TradeOutcome(TradeOutcomeKind.Unknown, id, u.Message!, null, null);
+            return new TradeOutcome(TradeOutcomeKind.Unknown, id, u.Message, null, null);
         }
         catch (ApiException e)
         {
@@ -228,7 +228,7 @@ public sealed class OrderService
             OrderOutcome u = await UnknownAsync(id, what,
                 e.IsTimeout ? "no answer from the server in time" : "connection lost while sending",
                 ct).ConfigureAwait(false);
-            return new TradeOutcome(TradeOutcomeKind.Unknown, id, u.Message!, null, null);
+            return new TradeOutcome(TradeOutcomeKind.Unknown, id, u.Message, null, null);
         }
         finally
         {

@@ -25,7 +25,6 @@ namespace Zalnolin.Terminal.Core.Units;
 // Intermediates are BigInteger, so a multiply before a divide never overflows.
 // =============================================================================
 
-
 public sealed class UnitsRangeException : ArgumentException
 {
     public UnitsRangeException(string message) : base(message) { }
