@@ -7,7 +7,10 @@
 //   dotnet run --project stubs/StandInServer -- [--https] PORT [PORT …]
 //
 // Each port is one access point of the same server. With --https it speaks TLS with a self-signed
-// certificate it makes on first use and keeps (see the README for trusting it).
+// certificate it makes on first use and keeps (see the README for trusting it), and also serves
+// GET /servers.json on each port as an update feed would: built from its own ports, not a fixed
+// file, one server (this stand-in) whose access points are the https ports it serves, in the form
+// ServerDirectory reads. A terminal built with -p:UpdateFeed=https://127.0.0.1:PORT/ lists it.
 
 using System.Net;
 using System.Net.WebSockets;
@@ -62,7 +65,9 @@ public sealed class StandInServer : IAsyncDisposable
         var app = builder.Build();
         app.UseWebSockets();
         var rest = new HttpMessageInvoker(fake.Handler, disposeHandler: false);
-        app.Run(ctx => ctx.Request.Path == "/v1/stream" ? StreamAsync(ctx, fake) : ForwardAsync(ctx, rest));
+        app.Run(ctx => ctx.Request.Path == "/v1/stream" ? StreamAsync(ctx, fake)
+            : certificate is not null && ctx.Request.Path == "/servers.json" ? ServerListAsync(ctx, app.Urls)
+            : ForwardAsync(ctx, rest));
         await app.StartAsync().ConfigureAwait(false);
         return new StandInServer(app, fake);
     }
@@ -83,6 +88,11 @@ public sealed class StandInServer : IAsyncDisposable
         ctx.Response.ContentType = response.Content.Headers.ContentType?.ToString();
         await response.Content.CopyToAsync(ctx.Response.Body, ctx.RequestAborted);
     }
+
+    /// <summary>The feed's server list: this stand-in, one access point per address it is bound to.</summary>
+    private static Task ServerListAsync(HttpContext ctx, ICollection<string> urls) =>
+        ctx.Response.WriteAsJsonAsync(new { version = 1, servers = new[] { new { name = "Stand-in", detail = "Loopback stand-in server",
+            access = urls.Select(u => new { name = "Port " + new Uri(u).Port, address = u }) } } });
 
     /// <summary>One WebSocket bridged to one fake stream connection, frame for frame.</summary>
     private static async Task StreamAsync(HttpContext ctx, FakeTradingServer fake)
