@@ -159,6 +159,40 @@ public sealed class ChartViewTests
     }
 
     [AvaloniaFact]
+    public void CtrlF4OnTheMiddleChartSelectsTheOneToItsRight()
+    {
+        var window = TestApp.OpenMain(TestApp.TempFolder());
+        var vm = window.ViewModel!;
+        var right = vm.OpenChart("GBPUSD", Timeframe.H1)!;
+        vm.SelectedChart = vm.Charts[1];
+        window.CaptureRenderedFrame();
+        window.KeyPress(Key.F4, RawInputModifiers.Control);
+        Assert.Equal(2, vm.Charts.Count);
+        Assert.Same(right, vm.SelectedChart);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ARightClickOffersOrdersAtAPriceInThePricePaneButNotInAnIndicatorPane()
+    {
+        var (window, tab, _) = Open(TestApp.TempFolder());
+        var vm = window.ViewModel!;
+        TestApp.Until(window, () => tab.OneClick.Ask.Points != null);
+        vm.AddIndicatorCommand.Execute(IndicatorKind.Mfi);
+        var view = Drawn(window, tab);
+        void RightClick(double y)
+        {
+            window.MouseDown(At(view, 300, y), MouseButton.Right);
+            window.MouseUp(At(view, 300, y), MouseButton.Right);
+        }
+        RightClick(100);
+        Assert.True(vm.HasMenuPrice);
+        RightClick(view.Bounds.Height - 40); // in the MFI pane, above the time axis
+        Assert.False(vm.HasMenuPrice);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void APictureOfTheChartLooksLikeTheScreen()
     {
         var (window, _, view) = Open(TestApp.TempFolder());

@@ -151,12 +151,14 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
         // The index must be read before removal so the neighbour can be chosen; a tab not in the
-        // list gives -1, which the clamp turns into the first chart.
+        // list gives -1, which the clamp turns into the first chart. Whether it was selected is
+        // read first too: on removal the tab strip writes its own pick into SelectedChart.
         int index = Charts.IndexOf(tab);
+        bool wasSelected = SelectedChart == tab;
         Charts.Remove(tab);
         // A null selection is also repaired here so that closing any tab leaves a chart selected
         // while one remains.
-        if (SelectedChart == tab || SelectedChart is null)
+        if (wasSelected || SelectedChart is null)
         {
             // The removed tab's old index now points at its right neighbour; clamping falls back
             // to the new last chart when the closed one was last, e.g. closing index 2 of 3

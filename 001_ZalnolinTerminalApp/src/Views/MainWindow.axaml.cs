@@ -182,6 +182,16 @@ public partial class MainWindow : Window, ITradeDialogs
 
     private void OnExit(object? sender, RoutedEventArgs e) => Close();
 
+    // The one-click button and menu item flip their own check when clicked; once the command is
+    // done (a Cancel on its confirmation included) the clicked one shows the model's value again.
+    private async void OnToggleOneClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is not { } vm) return;
+        await vm.ToggleOneClickCommand.ExecuteAsync(null);
+        (sender as Control)?.SetCurrentValue(sender is MenuItem ? MenuItem.IsCheckedProperty
+            : Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty, vm.OneClickEnabled);
+    }
+
     private static void ApplyTheme(string theme)
     {
         if (Application.Current is { } app)

@@ -52,7 +52,6 @@ public partial class ToolboxView : UserControl
     {
         var row = new Border();
         row.Classes.Add("row");
-        row.DoubleTapped += OnPositionDoubleTapped;
 
         // There are 13 widths, and the column indices passed to Cell below must match them. Profit
         // (11) is the only star column and takes the leftover width. Column 12 is 34 px, sized for

@@ -20,6 +20,7 @@ public partial class ToolboxView : UserControl
         PositionsList.ItemTemplate = new FuncDataTemplate<PositionRow>((_, _) => BuildPositionRow());
         PositionsList.ContextMenu = BuildPositionMenu();
         PositionsList.AddHandler(ContextRequestedEvent, OnListContextRequested, RoutingStrategies.Tunnel);
+        PositionsList.AddHandler(PointerPressedEvent, OnPositionPressed, RoutingStrategies.Tunnel);
         ExposureList.AddHandler(ContextRequestedEvent, OnListContextRequested, RoutingStrategies.Tunnel);
         DealsList.ItemTemplate = new FuncDataTemplate<DealRow>((_, _) => BuildDealRow());
         ClosedList.ItemTemplate = new FuncDataTemplate<ClosedPositionRow>((_, _) => BuildClosedPositionRow());
@@ -84,9 +85,14 @@ public partial class ToolboxView : UserControl
         e.Handled = true;
     }
 
-    private void OnPositionDoubleTapped(object? sender, TappedEventArgs e)
+    /// <summary>
+    /// A double-click on a position, read on the list from the press's click count: a row is
+    /// replaced as its profit moves, and a double-tap counts only when both presses hit the same element.
+    /// </summary>
+    private void OnPositionPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (RowOf<PositionRow>(sender) is { } row) Main?.EditPosition(row);
+        if (e.ClickCount == 2 && e.GetCurrentPoint(this).Properties.IsLeftButtonPressed
+            && RowOf<PositionRow>(e.Source) is { } row) Main?.EditPosition(row);
     }
 
     private void OnOrderDoubleTapped(object? sender, TappedEventArgs e)
