@@ -1,8 +1,6 @@
 using Zalnolin.Terminal.App.Services;
 using Zalnolin.Terminal.Core.Connection;
 using Zalnolin.Terminal.Core.History;
-using Zalnolin.Terminal.Core.Protocol;
-using Zalnolin.Terminal.Core.Trading;
 using Zalnolin.Terminal.FakeServer;
 using Xunit;
 

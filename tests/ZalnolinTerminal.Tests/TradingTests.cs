@@ -8,10 +8,8 @@ using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Xunit;
-using Zalnolin.Terminal.App.Services;
 using Zalnolin.Terminal.App.ViewModels.Trading;
 using Zalnolin.Terminal.App.Views;
-using Zalnolin.Terminal.FakeServer;
 
 namespace Zalnolin.Terminal.Tests;
 
