@@ -1,4 +1,10 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Xunit;
 
 namespace Zalnolin.Terminal.Tests;
@@ -16,6 +22,26 @@ public sealed class MainWindowTests
                                     && vm.Toolbox.Positions.Count == 4);
         Assert.Equal("Trade (5)", vm.Toolbox.TradeTabHeader);
         Assert.StartsWith("800017", vm.WindowTitle);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void TheLowerLeftHeaderInFrontStaysLitWhenClickedAgain()
+    {
+        var window = TestApp.OpenMain(TestApp.TempFolder());
+        var vm = window.ViewModel!;
+        vm.ShowDataWindow = true;
+        window.CaptureRenderedFrame();
+        var headers = window.GetVisualDescendants().OfType<ToggleButton>()
+            .Where(b => b.Content is "Navigator" or "Data Window").ToList();
+        foreach (var (clicked, front) in new[] { (0, 0), (1, 1), (1, 1), (0, 0) })
+        {
+            var at = headers[clicked].TranslatePoint(new Point(5, 5), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+            Assert.Equal(front, vm.LowerLeftTab);
+            Assert.Equal([front == 0, front == 1], headers.Select(h => h.IsChecked == true));
+        }
         window.Close();
     }
 }

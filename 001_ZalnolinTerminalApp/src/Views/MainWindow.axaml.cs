@@ -192,6 +192,11 @@ public partial class MainWindow : Window, ITradeDialogs
             : Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty, vm.OneClickEnabled);
     }
 
+    // A lower-left header flips its own check when clicked, but its command always brings its tab
+    // to the front, the one already there included, so the clicked header stays lit.
+    private void OnLowerLeftHeader(object? sender, RoutedEventArgs e) =>
+        (sender as Control)?.SetCurrentValue(Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty, true);
+
     private static void ApplyTheme(string theme)
     {
         if (Application.Current is { } app)
