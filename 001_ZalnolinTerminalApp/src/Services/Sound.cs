@@ -37,11 +37,20 @@ public sealed class WindowsSoundPlayer : ISoundPlayer
     // spending the terminal's whole point on garbage collection.
     private static readonly Dictionary<SoundKind, byte[]> Waves = new()
     {
-        [SoundKind.Done] = Tones.Wave((880, 70), (0, 25), (1320, 90)),         // an order landed — ascending
-        [SoundKind.Refused] = Tones.Wave((330, 110), (0, 50), (262, 160)),     // a rejection — falling, flatter
-        [SoundKind.Unknown] = Tones.Wave((660, 160)),                          // nothing came back
-        [SoundKind.Alert] = Tones.Wave((1046, 90), (0, 60), (1046, 90), (0, 60), (1046, 140)),
+        [SoundKind.Done] = Pinned(Tones.Wave((880, 70), (0, 25), (1320, 90))),         // an order landed — ascending
+        [SoundKind.Refused] = Pinned(Tones.Wave((330, 110), (0, 50), (262, 160))),     // a rejection — falling, flatter
+        [SoundKind.Unknown] = Pinned(Tones.Wave((660, 160))),                          // nothing came back
+        [SoundKind.Alert] = Pinned(Tones.Wave((1046, 90), (0, 60), (1046, 90), (0, 60), (1046, 140))),
     };
+
+    // SND_ASYNC goes on reading the wave after PlaySound returns, so each wave lives on the
+    // pinned heap, where the garbage collector never moves it.
+    private static byte[] Pinned(byte[] wave)
+    {
+        var pinned = GC.AllocateArray<byte>(wave.Length, pinned: true);
+        wave.CopyTo(pinned, 0);
+        return pinned;
+    }
 
     public void Play(SoundKind kind)
     {

@@ -125,6 +125,9 @@ public sealed partial class IndicatorListViewModel : ObservableObject
 
     private void Refresh(int select)
     {
+        // Cleared first: the rebuilt row at the same index can equal the old one, and the editor
+        // must still reload from the entry now there.
+        Selected = null;
         Items.Clear();
         for (int i = 0; i < _model.Indicators.Count; i++)
         {

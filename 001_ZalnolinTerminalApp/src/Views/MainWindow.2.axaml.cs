@@ -36,8 +36,12 @@ public partial class MainWindow : Window, ITradeDialogs
         if (file is null || ChartPicture(view) is not { } bmp)
             return;
 
-        await using var stream = await file.OpenWriteAsync();
-        bmp.Save(stream);
+        // The bitmap holds native render resources, freed once it is written or the write fails.
+        using (bmp)
+        {
+            await using var stream = await file.OpenWriteAsync();
+            bmp.Save(stream);
+        }
     }
 
     /// <summary>차트 뷰를 비트맵으로 찍는다. 화면 배율을 곱해 실물 픽셀로.</summary>

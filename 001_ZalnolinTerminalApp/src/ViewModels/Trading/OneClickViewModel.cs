@@ -62,10 +62,10 @@ public sealed partial class OneClickViewModel : ObservableObject
     {
         // A step of zero or less is treated as 1 so the arrows always move the volume.
         long step = Math.Max(1, Symbol.VolumeStep);
-        // Rounding toward the direction first means an off-step value lands on the next step, e.g.
-        // step 10, 23 up gives 30+10=40.
+        // One step is added, then the sum is rounded back toward where it came from, so an
+        // off-step value lands on the next step, e.g. step 10, 23 up gives 30 and 20 up gives 30.
         long v = TradeRules.TryParseLots(VolumeText, out long cur)
-            ? Volume.RoundToStep(cur, step, dir > 0 ? Rounding.Up : Rounding.Down) + dir * step
+            ? Volume.RoundToStep(cur + dir * step, step, dir > 0 ? Rounding.Down : Rounding.Up)
             : OrderTicketViewModel.DefaultVolume(Symbol);
         VolumeText = Volume.FormatLots(Math.Clamp(v, Symbol.MinVolume, Symbol.MaxVolume));
     }

@@ -200,11 +200,11 @@ public sealed partial class OrderTicketViewModel : ObservableObject, ILiveQuoteT
     private void StepVolume(int dir)
     {
         var step = Math.Max(1, Symbol.VolumeStep);
-        // Rounds toward the direction first, then adds one step. For example, 1.23 lots with step
-        // 0.1 going up becomes 1.3 + 0.1 = 1.4. The result is kept between the symbol's minimum
-        // and maximum volume.
+        // Adds one step, then rounds back toward where it came from. For example, 1.23 lots with
+        // step 0.1 going up becomes 1.3, and 1.3 becomes 1.4. The result is kept between the
+        // symbol's minimum and maximum volume.
         var next = TradeRules.TryParseLots(VolumeText, out var p)
-            ? Volume.RoundToStep(p, step, dir > 0 ? Rounding.Up : Rounding.Down) + dir * step
+            ? Volume.RoundToStep(p + dir * step, step, dir > 0 ? Rounding.Down : Rounding.Up)
             : DefaultVolume(Symbol);
         VolumeText = Volume.FormatLots(Math.Clamp(next, Symbol.MinVolume, Symbol.MaxVolume));
     }
