@@ -36,6 +36,9 @@ public sealed class ChartRenderer : System.IDisposable
     public void Render(SKCanvas canvas, ChartModel model, ChartTheme theme, float width, float height)
     {
         var layout = Layout(model, theme, width, height);
+        // Each layout makes its own fonts; the last one's are freed once it is replaced.
+        LastLayout?.Font.Dispose();
+        LastLayout?.Bold.Dispose();
         LastLayout = layout;
         // The cache key holds the main pane's price range, so a rescale while scrolling re-records
         // the static layer even when the content version is unchanged.
@@ -79,9 +82,10 @@ public sealed class ChartRenderer : System.IDisposable
             m.Indicators.Any(i => !_outputs.ContainsKey(i)))
         {
             _outputs.Clear();
-            if (series is not null)
-                foreach (var ind in m.Indicators)
-                    _outputs[ind] = IndicatorOutput.Compute(ind, series.Bars, t, series.Digits);
+            // With no series yet each indicator gets an empty output, so the panes below still
+            // find one.
+            foreach (var ind in m.Indicators)
+                _outputs[ind] = IndicatorOutput.Compute(ind, series?.Bars ?? [], t, series?.Digits ?? 2);
             _outputsFor = series;
             _outputsCount = series?.Count ?? -1;
             _outputsTheme = t;
@@ -308,9 +312,9 @@ public sealed class ChartRenderer : System.IDisposable
         var step = NiceStep(raw);
         var first = Math.Ceiling(p.Lo / step) * step;
         // Indicator labels show only the decimals the step needs, capped by Digits; e.g. a step of
-        // 0.25 gives ceil(0.6) = 1 decimal.
+        // 0.25 needs 2 decimals and a step of 2.5 needs 1.
         var decimals = Math.Max(0,
-            Math.Min(p.Digits, (int)Math.Ceiling(-Math.Log10(step) + 0.0001)));
+            Math.Min(p.Digits, ((decimal)step).Scale));
         for (var v = first; v <= p.Hi; v += step)
         {
             var y = p.Y(v);
@@ -390,7 +394,8 @@ public sealed class ChartRenderer : System.IDisposable
         }
     }
 
-    private static long FloorDivBucket(long t, long step) => FloorDiv(t, step);
+    private static long FloorDivBucket(long t, long step) =>
+        step >= 2_419_200_000L ? MonthBucket(t, (int)(step / 2_592_000_000L)) : FloorDiv(t, step);
 
     private static void DrawVolumes(SKCanvas c, ChartModel m, ChartTheme t, ChartLayout l)
     {
