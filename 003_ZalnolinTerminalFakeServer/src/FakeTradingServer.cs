@@ -218,9 +218,11 @@ public sealed class FakeTradingServer : IAsyncDisposable
         {
             var a = _accounts[login];
             var now = NowMs;
+            // Ids fall as the deals get older, and every later live deal gets a higher one.
             for (var i = 0; i < count; i++)
-                a.Deals.Insert(0, new Protocol.DealDto(2_000_000 + i, a.Id, 5_000_000 + i, null, "EURUSD", "sell", "out",
+                a.Deals.Insert(0, new Protocol.DealDto(_nextId + count - i, a.Id, 5_000_000 + i, null, "EURUSD", "sell", "out",
                     0.1m, 1.08m, now - (i + 1) * 60_000L, 1, 0, 0, "client", ""));
+            _nextId += count;
         }
     }
 
@@ -664,10 +666,10 @@ public sealed class FakeTradingServer : IAsyncDisposable
                     break;
                 case "sub"
                     when doc.RootElement.TryGetProperty("symbols", out var syms) && syms.ValueKind == JsonValueKind.Array:
-                    c.Subs = syms.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).Take(100).ToHashSet();
+                    lock (_gate) c.Subs = syms.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).Take(100).ToHashSet();
                     break;
                 case "sub_all":
-                    c.Subs = null;
+                    lock (_gate) c.Subs = null;
                     break;
             }
         }
